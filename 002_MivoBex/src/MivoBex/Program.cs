@@ -28,7 +28,6 @@ namespace MivoBex
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
 
-            Application.SetHighDpiMode(HighDpiMode.DpiUnaware);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
@@ -68,7 +67,7 @@ namespace MivoBex
 
                 var task = DataManager.LoginUserAsync(username, password);
                 task.Wait(15_000);
-                if (!task.IsCompletedSuccessfully)
+                if (task.Status != TaskStatus.RanToCompletion)
                     return null;
 
                 var (success, results) = task.Result;
@@ -86,23 +85,29 @@ namespace MivoBex
                     return null;
                 }
 
-                bool isMainMode = true;
-                if (list.Count > 6)
-                    isMainMode = Convert.ToBoolean(list[6]);
-
-                return new User(
-                    Convert.ToInt32(list[0]),
-                    list[1]?.ToString(),
-                    list[2]?.ToString(),
-                    Convert.ToInt32(list[3]),
-                    list[4]?.ToString(),
-                    list[5]?.ToString(),
-                    isMainMode);
+                return ToUser(list);
             }
             catch
             {
                 return null;
             }
+        }
+
+        /// <summary>کاربر را از فهرست برگشتی LoginUserAsync می‌سازد (ورود خودکار و فرم ورود).</summary>
+        internal static User ToUser(System.Collections.IList list)
+        {
+            bool isMainMode = true;
+            if (list.Count > 6)
+                isMainMode = Convert.ToBoolean(list[6]);
+
+            return new User(
+                Convert.ToInt32(list[0]),
+                list[1]?.ToString(),
+                list[2]?.ToString(),
+                Convert.ToInt32(list[3]),
+                list[4]?.ToString(),
+                list[5]?.ToString(),
+                isMainMode);
         }
     }
 }

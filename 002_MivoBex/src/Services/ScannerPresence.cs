@@ -214,4 +214,13 @@ namespace MivoBex.Services
             });
         }
     }
+
+    public enum ScannerPresenceState
+    {
+        Unknown,
+        Checking,
+        Connected,
+        NotFound,
+        NeedsUserRetry
+    }
 }

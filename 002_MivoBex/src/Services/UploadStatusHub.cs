@@ -177,4 +177,12 @@ namespace MivoBex.Services
             try { Changed?.Invoke(); } catch { }
         }
     }
+
+    public enum UploadLiveState
+    {
+        Queued,
+        Sending,
+        Sent,
+        Failed
+    }
 }

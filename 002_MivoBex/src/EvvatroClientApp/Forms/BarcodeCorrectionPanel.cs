@@ -558,7 +558,7 @@ namespace MivoBex.Forms
                     return false;
                 }
 
-                CorrectionPhotoUploadResult result = await DataManager.SendFixedPhotoAsync(
+                var result = await DataManager.SendFixedPhotoAsync(
                     _azmonId,
                     fixedBarcode,
                     extension,

@@ -1122,7 +1122,7 @@ namespace MivoBex.Classes
             // صف آپلود فقط برگه قطعی با شماره داوطلب (state=1)
             if (ok && status == 1 && dav > 0 && resultId > 0)
             {
-                Services.UploadStatusHub.Enqueue(resultId, dav, picId, allowBeforeFinal: true);
+                Services.UploadStatusHub.Enqueue(resultId, dav, picId, notify: true);
             }
             return ok;
         }
@@ -2909,7 +2909,7 @@ namespace MivoBex.Classes
                     {
                         conn.Open();
                         using (var cmd = new SQLiteCommand(
-                            "SELECT pic_id, pas, vaz FROM result WHERE azmon_id = @azmonId AND dav = @dav LIMIT 1", 
+                            "SELECT pic_id, pas, vazp, pic_adr FROM result WHERE azmon_id = @azmonId AND dav = @dav LIMIT 1", 
                             conn))
                         {
                             cmd.Parameters.AddWithValue("@azmonId", azmonId);
@@ -2919,11 +2919,11 @@ namespace MivoBex.Classes
                                 if (reader.Read())
                                 {
                                     result["pas"] = reader["pas"] != DBNull.Value ? reader["pas"].ToString() : "";
-                                    result["vaz"] = reader["vaz"] != DBNull.Value ? reader["vaz"].ToString() : "0";
+                                    result["vaz"] = reader["vazp"] != DBNull.Value ? reader["vazp"].ToString() : "0";
                                     string picIdStr = reader["pic_id"] != DBNull.Value ? reader["pic_id"].ToString() : "";
                                     if (!string.IsNullOrEmpty(picIdStr))
                                     {
-                                        result["pic_path"] = Path.Combine(Directory.GetCurrentDirectory(), "Azmon", azmonId.ToString(), "Images", picIdStr + ".jpg");
+                                        result["pic_path"] = reader["pic_adr"]?.ToString() ?? "";
                                     }
                                     else
                                     {
@@ -2958,7 +2958,7 @@ namespace MivoBex.Classes
                     {
                         conn.Open();
                         using (var cmd = new SQLiteCommand(
-                            "UPDATE result SET vaz = @vaz, user_id = @userId WHERE azmon_id = @azmonId AND dav = @dav", 
+                            "UPDATE result SET vazp = @vaz, user_id = @userId WHERE azmon_id = @azmonId AND dav = @dav", 
                             conn))
                         {
                             cmd.Parameters.AddWithValue("@vaz", vaz);

@@ -232,4 +232,33 @@ namespace MivoBex.Classes
         public int dav { get; set; }
         public long? pic_id { get; set; }
     }
+
+    public enum UnreadKind
+    {
+        FailedRead,
+        Skewed,
+        ScannerLine,
+        LowResolution,
+        NewNumber,
+        TimeMark,
+        BarcodeOnly
+    }
+
+    public class ScanBatchInfo
+    {
+        public long BatchId { get; set; }
+        public int AzmonId { get; set; }
+        public int UserId { get; set; }
+        public string StartedAt { get; set; }
+        public string Label { get; set; }
+        public int ResultCount { get; set; }
+
+        public override string ToString() => $"#{BatchId} — {Label} — {StartedAt} ({ResultCount} برگه)";
+    }
+
+    public class ScannedListRow
+    {
+        public string Dav { get; set; }
+        public string Vaz { get; set; }
+    }
 }

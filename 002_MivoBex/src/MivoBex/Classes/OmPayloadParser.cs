@@ -42,7 +42,7 @@ public static class OmPayloadParser
         }
     }
 
-    public static string BuildPas(int dav, string answers)
+    public static string BuildPas(int dav, string answers = "")
         => Encrypt($"{dav}${answers}");
 
     /// <summary>پاسخ‌های رمزگشایی شده پس از داوطلب را برمی‌گرداند</summary>

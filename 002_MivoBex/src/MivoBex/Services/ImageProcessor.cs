@@ -261,8 +261,8 @@ namespace MivoBex.Services
                         // بارکد سفید — ثبت با PicId جدید، داوطلب خالی (بدون OMR)
                         if (detectionResult.IsWhiteBarcode)
                         {
-                            string barcodeRaw = detectionResult.BarcodeResult ?? "";
-                            string newIdCode = barcodeRaw.Length > 1 ? barcodeRaw.Substring(1) : barcodeRaw;
+                            string whiteRaw = detectionResult.BarcodeResult ?? "";
+                            string newIdCode = whiteRaw.Length > 1 ? whiteRaw.Substring(1) : whiteRaw;
                             string newIdPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(newIdPath))
                             {

@@ -42,14 +42,14 @@ namespace OMRConsoleReader
             List<Point> alignedRightCenters = _rectDetector.AlignCentersX(rawRightCenters);
 
             // Step 4: Remove Y-outliers (static vertical tracks)
-            var leftFiltered = _rectDetector.RemoveYOutliers(alignedLeftCenters, maxDeviationFactor: 3.0);
-            var rightFiltered = _rectDetector.RemoveYOutliers(alignedRightCenters, maxDeviationFactor: 3.0);
+            var leftFiltered = _rectDetector.RemoveYOutliers(alignedLeftCenters, sigmaThreshold: 3.0);
+            var rightFiltered = _rectDetector.RemoveYOutliers(alignedRightCenters, sigmaThreshold: 3.0);
 
             _logger.Debug($"After outlier removal: Left={leftFiltered.Count}, Right={rightFiltered.Count}");
 
             // Step 5: Advanced pairing by closest Y (handles gaps and missing points)
             var (pairedLefts, pairedRights, pairYDiffs) = 
-                _pairingEngine.PairLeftRightByClosestY(leftFiltered, rightFiltered, yTolerance: 50);
+                _pairingEngine.PairLeftRightByClosestY(leftFiltered, rightFiltered, maxYDifference: 50);
 
             _logger.Debug($"After pairing: {pairedLefts.Count} pairs");
 

@@ -1,0 +1,12 @@
+namespace OMRConsoleReader
+{
+    public enum OmrClassifyKind
+    {
+        Failed,
+        Success,
+        WhiteBarcode,
+        TimeMarkFailed,
+        BarcodeUnreadable,
+        Error
+    }
+}

@@ -1,0 +1,37 @@
+// Stand-in for NTwain (not served by the package registry) and for a TWAIN scanner device: the data types MivoBex uses.
+using System.Reflection;
+
+namespace NTwain.Data
+{
+    public enum ReturnCode { Success, Failure }
+    public enum DataGroups { Image }
+    public enum BoolType { False, True }
+    public enum PixelType { BlackWhite, Gray, RGB }
+    public enum CompressionType { None }
+    public enum NoiseFilter { None, Auto }
+    public enum ImageFilter { None, Auto, BandPass }
+    public enum IccProfile { Embed }
+
+    public struct TWFix32
+    {
+        private readonly double _value;
+        private TWFix32(double value) { _value = value; }
+        public static implicit operator TWFix32(double value) => new TWFix32(value);
+        public static implicit operator TWFix32(int value) => new TWFix32(value);
+        public override string ToString() => _value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    public class TWIdentity
+    {
+        private readonly string _product;
+        private TWIdentity(string product) { _product = product; }
+
+        public static TWIdentity CreateFromAssembly(DataGroups supportedGroups, Assembly assembly)
+        {
+            var name = assembly.GetName();
+            return new TWIdentity(name.Name + " " + name.Version + " (" + supportedGroups + ")");
+        }
+
+        public override string ToString() => _product;
+    }
+}
