@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using OpenCvSharp;
 using OMRConsoleReader;
 
@@ -85,7 +87,7 @@ namespace OMRConsoleReader.Tests
 
         private static void DrawCode39(Mat sheet, string digits, Rect region)
         {
-            int narrow = Scale, wide = 3 * narrow;
+            int narrow = 2 * Scale, wide = 3 * narrow;
             string text = "*" + digits + "*";
             int total = text.Length * (6 * narrow + 3 * wide + narrow) - narrow;
             int x = region.X + (region.Width - total) / 2;

@@ -9,6 +9,9 @@ namespace MivoBex.Classes
 
         public static string UserAgent => "MivoBex/" + Current;
 
+        /// <summary>محل فایل‌های نصب روی سایت (App.config: SetupDownloadBaseUrl).</summary>
+        private static string _setupBaseUrl = (ConfigurationManager.AppSettings["SetupDownloadBaseUrl"] ?? "").TrimEnd('/');
+
         /// <summary>آخرین نسخه سایت که از ورود یا بررسی نسخه به دست آمد.</summary>
         public static ClientVersionInfo? LastCheck { get; private set; }
 
@@ -34,8 +37,7 @@ namespace MivoBex.Classes
         public static string SetupDownloadUrl(string version)
         {
             if (string.IsNullOrWhiteSpace(version)) return "";
-            string baseUrl = (ConfigurationManager.AppSettings["SetupDownloadBaseUrl"] ?? "").TrimEnd('/');
-            return $"{baseUrl}/MivoBexSetup-{Normalize(version)}.exe";
+            return $"{_setupBaseUrl}/MivoBexSetup-{Normalize(version)}.exe";
         }
 
         public static ClientVersionInfo FromLogin(LoginResponse login, string rawJson) => new ClientVersionInfo

@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Starts MivoBex as a user runs it: builds it, starts the exam server's stand-in (stubs/ExamServer) on
+# 127.0.0.1:5080, points the stand-in scanner at a feed folder and runs MivoBex.exe under Mono.
+set -e
+cd "$(dirname "$0")"
+dotnet build MivoBex.sln -v q -nologo
+mkdir -p feed setup
+export MIVOBEX_SCANNER_FEED="${MIVOBEX_SCANNER_FEED-$PWD/feed}"
+export DESKTOP_SESSION=KDE
+mono stubs/ExamServer/bin/Debug/net48/ExamServer.exe http://127.0.0.1:5080/ stubs/ExamServer/data.json setup &
+server=$!
+trap 'kill $server' EXIT
+app=002_MivoBex/bin/Debug/net48/MivoBex.exe
+if [ -n "${DISPLAY:-}" ]; then mono "$app"; else xvfb-run -a -s "-screen 0 1366x768x24" mono "$app"; fi
