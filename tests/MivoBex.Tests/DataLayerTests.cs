@@ -8,12 +8,21 @@ namespace MivoBex.Tests
     {
         public DataLayerTests() => AppHost.EnsureServer();
 
-        internal static object Scalar(string sql)
+        internal static object Scalar(string sql) => Rows(sql)[0][0];
+
+        internal static List<object[]> Rows(string sql)
         {
             string cs = (string)typeof(DataManager).GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var rows = new List<object[]>();
             using (var conn = new SQLiteConnection(cs).OpenAndReturn())
-            using (var cmd = new SQLiteCommand(sql, conn))
-                return cmd.ExecuteScalar();
+            using (var reader = new SQLiteCommand(sql, conn).ExecuteReader())
+                while (reader.Read())
+                {
+                    var row = new object[reader.FieldCount];
+                    reader.GetValues(row);
+                    rows.Add(row);
+                }
+            return rows;
         }
 
         internal static int SaveRead(int azmonId, int dav, string answers)
