@@ -69,10 +69,6 @@ namespace ExamServer
         static readonly Dictionary<(long azmon, int dav), string> _photos = new();
         static long _seq, _photoId;
 
-        // AES-256-CBC / PKCS7 key and IV of the client's OmPayloadParser
-        static readonly byte[] AesKey = new byte[32];
-        static readonly byte[] AesIv = new byte[16];
-
         public static int Main(string[] args)
         {
             if (args.Length < 2)
@@ -219,7 +215,7 @@ namespace ExamServer
             int inserted = 0;
             foreach (var r in items)
             {
-                bool decoded = TryParsePas(r.Pas, out int pasDav, out string answers);
+                bool decoded = MivoBex.Classes.OmPayloadParser.TryParse(r.Pas, out int pasDav, out string answers);
                 // a corrected row carries the right number in dav; its pas may hold the unreadable original
                 int dav = corrected ? r.Dav : (decoded ? pasDav : 0);
                 bool ok = dav > 0 && r.PicId > 0 && _data.Exams.Any(e => e.AzmonId == r.AzmonId);
@@ -379,40 +375,6 @@ namespace ExamServer
         {
             using var sha = SHA256.Create();
             return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
-        }
-
-        // pas = base64(AES(dav + "$" + answers)); an older form has one extra leading '0'/'1'
-        static bool TryParsePas(string pas, out int dav, out string answers)
-        {
-            string s = pas.Trim();
-            if (TryDecryptPas(s, out dav, out answers))
-                return true;
-            return s.Length > 2 && (s[0] == '0' || s[0] == '1') && s.IndexOf('$') < 0
-                && TryDecryptPas(s.Substring(1), out dav, out answers);
-        }
-
-        static bool TryDecryptPas(string payload, out int dav, out string answers)
-        {
-            dav = 0;
-            answers = "";
-            string plain;
-            try
-            {
-                byte[] data = Convert.FromBase64String(payload);
-                using var aes = Aes.Create();
-                aes.Key = AesKey;
-                aes.IV = AesIv;
-                aes.Mode = CipherMode.CBC;
-                aes.Padding = PaddingMode.PKCS7;
-                using var dec = aes.CreateDecryptor();
-                plain = Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 0, data.Length));
-            }
-            catch { return false; }
-            int idx = plain.IndexOf('$');
-            string davPart = (idx >= 0 ? plain.Substring(0, idx) : plain).Trim();
-            answers = idx >= 0 ? plain.Substring(idx + 1) : "";
-            string digits = new string(davPart.Where(char.IsDigit).ToArray());
-            return davPart != "0" && digits.Length > 0 && int.TryParse(digits, out dav) && dav > 0;
         }
 
         // multipart/form-data as .NET's MultipartFormDataContent writes it; bytes kept as Latin-1 chars one to one

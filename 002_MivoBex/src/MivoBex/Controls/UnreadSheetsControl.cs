@@ -85,7 +85,7 @@ namespace MivoBex.Controls
         {
             _redRects.Clear();
             var old = _work;
-            _work = item != null && File.Exists(item.FilePath) ? LoadUnlocked(item.FilePath) : null;
+            _work = item != null && File.Exists(item.FilePath) ? ImageHelper.LoadIndependentFromFile(item.FilePath) : null;
             picSheet.Image = _work;
             old?.Dispose();
 
@@ -94,14 +94,6 @@ namespace MivoBex.Controls
             btnSetNumber.Enabled = btnDelete.Enabled = item != null;
             lblStatus.Text = item == null ? "برگه‌ای انتخاب نشده"
                 : Path.GetFileName(item.FilePath) + (timeMark ? "  |  برای ترمیم، روی محل تایم‌مارک کلیک کنید یا ترمیم خودکار را بزنید" : "");
-        }
-
-        /// <summary>بارگذاری تصویر بدون قفل کردن فایل</summary>
-        private static Bitmap LoadUnlocked(string path)
-        {
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var img = Image.FromStream(fs))
-                return new Bitmap(img);
         }
 
         private void BtnSetNumber_Click(object sender, EventArgs e)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MivoBex.Classes;
@@ -136,11 +135,11 @@ namespace MivoBex.Controls
             }
 
             OmPayloadParser.TryGetAnswers(data["pas"]?.ToString(), out string answers);
-            txtAnswers.Text = FormatAnswers(answers);
+            txtAnswers.Text = ImageShowDialog.FormatPasText(answers);
 
             string path = data["pic_path"]?.ToString();
             if (!string.IsNullOrEmpty(path) && File.Exists(path))
-                SetImage(LoadUnlocked(path));
+                SetImage(ImageHelper.LoadIndependentFromFile(path));
             lblStatus.Text = "داوطلب " + davText + "  |  وضعیت: " + VazLabel(data["vaz"]?.ToString());
         }
 
@@ -149,36 +148,6 @@ namespace MivoBex.Controls
             var old = picSheet.Image;
             picSheet.Image = img;
             old?.Dispose();
-        }
-
-        /// <summary>بارگذاری تصویر بدون قفل کردن فایل</summary>
-        private static Bitmap LoadUnlocked(string path)
-        {
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var img = Image.FromStream(fs))
-                return new Bitmap(img);
-        }
-
-        /// <summary>پاسخ‌ها در ۵۰ سطر و ۷ ستون، مانند نمایش کنترل سرور</summary>
-        private static string FormatAnswers(string answers)
-        {
-            if (string.IsNullOrEmpty(answers))
-                return "پاسخنامه خالی است";
-
-            answers = answers.Replace('0', ' ').PadRight(350, ' ');
-            var sb = new StringBuilder();
-            for (int i = 1; i <= 50; i++)
-            {
-                for (int j = 0; j < 7; j++)
-                {
-                    int idx = j * 50 + i;
-                    sb.Append(idx.ToString().PadLeft(3)).Append("  ").Append(answers[idx - 1]).Append("   ");
-                }
-                sb.Append("\r\n");
-                if (i % 10 == 0)
-                    sb.Append(new string('-', 63)).Append("\r\n");
-            }
-            return sb.ToString();
         }
 
         private async void BtnRight_Click(object sender, EventArgs e)

@@ -235,7 +235,7 @@ namespace MivoBex.Forms
             }
         }
 
-        private string FormatPasText(string pas)
+        public static string FormatPasText(string pas)
         {
             if (string.IsNullOrEmpty(pas))
                 return "پاسخنامه خالی است";

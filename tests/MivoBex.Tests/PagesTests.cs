@@ -1,0 +1,129 @@
+using System.Drawing;
+using System.Windows.Forms;
+using MivoBex.Classes;
+using MivoBex.Controls;
+using MivoBex.Forms;
+
+namespace MivoBex.Tests
+{
+    public class PagesTests
+    {
+        private static readonly User Scan1 = new User(2, "scan1", "", 101, "حوزه ۱۰۱", "");
+        private static readonly List<AzmonItem> Exams = new List<AzmonItem> { new AzmonItem { AzmonId = 5001, AzmonName = "ریاضی", IsActive = true } };
+
+        public PagesTests() => AppHost.EnsureServer();
+
+        [Fact]
+        public void CheckReadingsPageShowsAReadingAndStoresTheMark()
+        {
+            int picId = DataLayerTests.SaveRead(5001, 1001003, SheetDrawer.SampleAnswers(8));
+            string image = (string)DataLayerTests.Scalar($"SELECT pic_adr FROM result WHERE pic_id = {picId}");
+            SheetDrawer.Write(image, "1001003", SheetDrawer.SampleAnswers(8));
+
+            UiThread.Run(async host =>
+            {
+                var page = new VerifyControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(Exams, Scan1);
+                Assert.Contains(UiThread.Field<ListView>(page, "lvSheets").Items.Cast<ListViewItem>(), i => i.Text == "1001003");
+
+                UiThread.Field<TextBox>(page, "txtDav").Text = "1001003";
+                await UiThread.Call(page, "ShowReadingAsync");
+                Assert.Equal(ImageShowDialog.FormatPasText(SheetDrawer.SampleAnswers(8)), UiThread.Field<TextBox>(page, "txtAnswers").Text);
+                Assert.NotNull(UiThread.Field<PictureBox>(page, "picSheet").Image);
+
+                await UiThread.Call(page, "MarkAsync", -1);
+            });
+            Assert.Equal(-1L, DataLayerTests.Scalar($"SELECT vazp FROM result WHERE pic_id = {picId}"));
+        }
+
+        private static void WithUnreadPage(int azmonId, Func<UnreadSheetsControl, ListView, Task> job, Func<Form, bool> dialog = null) =>
+            UiThread.Run(async host =>
+            {
+                var page = new UnreadSheetsControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(azmonId, 101, Scan1);
+                var list = UiThread.Field<ListView>(page, "lvSheets");
+                await UiThread.Until(() => list.Items.Count > 0);
+                await job(page, list);
+            }, dialog);
+
+        [Fact]
+        public void UnreadPageGivesAnUnreadSheetItsNumber()
+        {
+            // a sheet the reader gave up on, stored as ImageProcessor stores it
+            string image = Path.Combine(AppHost.Dir, "notread.jpg");
+            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(9), timeMarks: false);
+            Assert.True(DataManager.SaveResultInLocal(6002, 0, "FAIL:OMR", 1, DataManager.GetNextPicId(), 101, image, 2, 4));
+
+            WithUnreadPage(6002, async (page, list) =>
+            {
+                list.Items[0].Selected = true;
+                await UiThread.Call(page, "BtnSetNumber_Click", null, EventArgs.Empty);
+            }, dialog: f =>
+            {
+                if (!(f is WhiteImageDialog)) return false;
+                UiThread.Field<TextBox>(f, "txtManualBarcode").Text = "1001005";
+                UiThread.Field<Button>(f, "btnConfirm").PerformClick();
+                return true;
+            });
+
+            Assert.Contains(nameof(WhiteImageDialog), UiThread.Dialogs);
+            var row = DataLayerTests.Rows("SELECT dav, state FROM result WHERE azmon_id = 6002").Single();
+            Assert.Equal(new object[] { 1001005L, 1L }, row);
+            Assert.Equal(1, DataManager.CountPendingUpload(6002));
+        }
+
+        [Fact]
+        public void UnreadPageRepairsATimeMarkFailureAndReadsItAgain()
+        {
+            ScanningTests.ProcessFolder(6003, folder =>
+                SheetDrawer.Write(Path.Combine(folder, "marks.jpg"), "1001002", SheetDrawer.SampleAnswers(10), missingLeftMark: 30));
+            Assert.Equal(12L, DataLayerTests.Scalar("SELECT state FROM result WHERE azmon_id = 6003"));
+
+            WithUnreadPage(6003, async (page, list) =>
+            {
+                list.Items[0].Selected = true;
+                await UiThread.Call(page, "BtnAutoRepair_Click", null, EventArgs.Empty);
+                Assert.NotEmpty(UiThread.Field<List<Rectangle>>(page, "_redRects"));
+                page.GetType().GetMethod("BtnCommitRead_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(page, new object[] { null, EventArgs.Empty });
+                await UiThread.Until(() => list.Items.Count == 0);
+            });
+
+            var row = DataLayerTests.Rows("SELECT dav, state, pas FROM result WHERE azmon_id = 6003").Single();
+            Assert.Equal(new object[] { 1001002L, 1L }, row.Take(2));
+            Assert.True(OmPayloadParser.TryGetAnswers((string)row[2], out var answers));
+            Assert.Equal(SheetDrawer.SampleAnswers(10), answers);
+        }
+
+        [Fact]
+        public void ReportsPageWritesTheZoneCandidatesReport()
+        {
+            string report = Path.Combine(Application.StartupPath, "hoze_report.html");
+            File.Delete(report);
+            UiThread.Run(async host =>
+            {
+                await DataManager.LoadDavAsync(new List<int> { 5001 }, 101);
+                var page = new ReportsControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(Exams, Scan1, 5001);
+                await UiThread.Until(() => UiThread.Field<ListView>(page, "lvStats").Items.Count > 0);
+                await UiThread.Call(page, "BtnHtmlReport_Click", null, EventArgs.Empty);
+            });
+            string html = File.ReadAllText(report);
+            Assert.Contains("1001001", html);
+            Assert.Contains("1001005", html);
+            Assert.DoesNotContain("1002001", html);
+        }
+
+        [Fact]
+        public void WhatsNewIsShownOncePerVersion()
+        {
+            UiStateStore.RememberWhatsNew("1.0.13");
+            UiThread.Run(host => { WhatsNewForm.ShowIfNeeded(host); WhatsNewForm.ShowIfNeeded(host); return Task.CompletedTask; });
+            Assert.Single(UiThread.Dialogs, nameof(WhatsNewForm));
+            Assert.Equal(AppVersion.Current, UiStateStore.LastShownWhatsNewVersion);
+        }
+    }
+}

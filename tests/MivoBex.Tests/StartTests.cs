@@ -1,0 +1,60 @@
+using System.Reflection;
+using System.Windows.Forms;
+using MivoBex.Classes;
+using MivoBex.Forms;
+
+namespace MivoBex.Tests
+{
+    public class StartTests
+    {
+        public StartTests() => AppHost.EnsureServer();
+
+        [Fact]
+        public void LoginFormLogsInAndSavesTheSession()
+        {
+            SessionStore.Clear();
+            LoginForm form = null;
+            UiThread.Run(async host =>
+            {
+                form = new LoginForm();
+                form.Show();
+                var user = UiThread.Field<TextBox>(form, "txtUsername");
+                var password = UiThread.Field<TextBox>(form, "txtPassword");
+                var login = UiThread.Field<Button>(form, "btnLogin");
+
+                user.Text = "scan1";
+                login.PerformClick();                     // empty password
+                password.Text = "wrong";
+                login.PerformClick();
+                await UiThread.Until(() => UiThread.Dialogs.Count == 2 && login.Enabled);
+                Assert.Equal(DialogResult.None, form.DialogResult);
+                Assert.Null(form.CurrentUser);
+
+                password.Text = "1111";
+                login.PerformClick();
+                await UiThread.Until(() => form.DialogResult == DialogResult.OK);
+                form.Close();
+            });
+            Assert.Equal(101, form.CurrentUser.HozeId);
+            Assert.Equal("حوزه ۱۰۱ تهران", form.CurrentUser.HozeName);
+            Assert.True(SessionStore.TryGet(out var name, out var pass));
+            Assert.Equal(("scan1", "1111"), (name, pass));
+        }
+
+        private static User TryAutoLogin() =>
+            (User)typeof(LoginForm).Assembly.GetType("MivoBex.Program")
+                .GetMethod("TryAutoLogin", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+        [Fact]
+        public void SavedSessionLogsInByItselfUntilTheServerRefusesIt()
+        {
+            SessionStore.Save("scan1", "1111");
+            Assert.Equal(2, TryAutoLogin().UserId);
+            Assert.True(SessionStore.TryGet(out _, out _));
+
+            SessionStore.Save("scan1", "changed");
+            Assert.Null(TryAutoLogin());
+            Assert.False(SessionStore.TryGet(out _, out _));
+        }
+    }
+}
