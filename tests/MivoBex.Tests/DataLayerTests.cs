@@ -98,6 +98,18 @@ namespace MivoBex.Tests
         }
 
         [Fact]
+        public async Task RowTheServerRejectsIsRetriedThenSetAside()
+        {
+            int picId = SaveRead(UserPrivileges.FreeExamId, 1001001, SheetDrawer.SampleAnswers(4));   // an exam the server doesn't know
+            await DataManager.SendPendingBatchOnceAsync(UserPrivileges.FreeExamId);
+            Assert.Equal(new object[] { 1L, 1L }, Rows($"SELECT state, retry_count FROM result WHERE pic_id = {picId}").Single());
+
+            for (int i = 0; i < 5; i++)
+                await DataManager.SendPendingBatchOnceAsync(UserPrivileges.FreeExamId);
+            Assert.Equal(new object[] { 4L, 6L }, Rows($"SELECT state, retry_count FROM result WHERE pic_id = {picId}").Single());
+        }
+
+        [Fact]
         public async Task CorrectionIsSentWithItsPhoto()
         {
             var photo = await DataManager.SendFixedPhotoAsync(5001, 1001002, "jpg", new byte[] { 0xFF, 0xD8, 1, 2, 3 }, 2);

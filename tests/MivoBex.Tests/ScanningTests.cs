@@ -76,6 +76,16 @@ namespace MivoBex.Tests
             Assert.False(ScannerPresence.IsConnected);
         }
 
+        [Fact]
+        public void CatalogKeepsPhysicalScannersAndPrefersTheConfiguredOne()
+        {
+            var physical = ScannerCatalog.PhysicalOnly(new List<string> { "WIA-Canon DR", "TWAIN2 FreeImage Software Scanner", "Kodak i2900", "Avision AD240" });
+            Assert.Equal(new[] { "Kodak i2900", "Avision AD240" }, physical);
+            Assert.Equal("Avision AD240", ScannerCatalog.FindConnected(physical, "avision ad240", name => true));
+            Assert.Equal("Kodak i2900", ScannerCatalog.FindConnected(physical, "Avision AD240", name => name.StartsWith("Kodak")));
+            Assert.True(ScannerCatalog.ApplyProfile(new ScanConfig(), "Avision AD240").DocumentScanMode);
+        }
+
         /// <summary>Reads a folder as the scan page does; returns the rows stored for the exam.</summary>
         internal static List<object[]> ProcessFolder(int azmonId, Action<string> addSheets)
         {
