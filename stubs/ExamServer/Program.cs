@@ -216,8 +216,8 @@ namespace ExamServer
             foreach (var r in items)
             {
                 bool decoded = MivoBex.Classes.OmPayloadParser.TryParse(r.Pas, out int pasDav, out string answers);
-                // a corrected row carries the right number in dav; its pas may hold the unreadable original
-                int dav = corrected ? r.Dav : (decoded ? pasDav : 0);
+                // the number comes from pas when pas holds one, else from the row's dav (typed by hand); a corrected row always carries it in dav
+                int dav = !corrected && decoded ? pasDav : r.Dav;
                 bool ok = dav > 0 && r.PicId > 0 && _data.Exams.Any(e => e.AzmonId == r.AzmonId);
                 if (ok)
                 {

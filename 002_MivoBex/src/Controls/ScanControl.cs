@@ -1336,6 +1336,7 @@ namespace MivoBex.Controls
                 else
                 {
                     var list = await DataManager.GetFixAsync(_currentAzmonId, hozeId, userId) ?? new List<int>();
+                    _davListRows.Clear();   // after the await, so that overlapping refreshes fill the list once
                     lblFixCountHeader.Text = list.Count > 0 ? "کمبودها: " + DataManager.ToPersianDigits(list.Count) + " نفر" : "کمبودها: ۰ نفر";
                     FillGroupedDavRows(list, null);
                 }

@@ -765,14 +765,14 @@ namespace MivoBex.Classes
                 
                 using (var cmd = new SQLiteCommand(conn))
                 {
-                    cmd.CommandText = "SELECT COUNT(dav) FROM result WHERE azmon_id = @azmonId AND state >= 1";
+                    cmd.CommandText = "SELECT COUNT(dav) FROM result WHERE azmon_id = @azmonId AND state >= 1 AND state NOT IN (4, 10, 12) AND dav > 0";
                     cmd.Parameters.AddWithValue("@azmonId", azmonId);
                     dict["count_corect_scan"] = Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
                 }
                 
                 using (var cmd = new SQLiteCommand(conn))
                 {
-                    cmd.CommandText = "SELECT COUNT(dav) FROM result WHERE azmon_id = @azmonId AND state >= 2";
+                    cmd.CommandText = "SELECT COUNT(dav) FROM result WHERE azmon_id = @azmonId AND state IN (2, 3)";
                     cmd.Parameters.AddWithValue("@azmonId", azmonId);
                     dict["count_sended_to_server"] = Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
                 }
@@ -2061,7 +2061,7 @@ namespace MivoBex.Classes
             try
             {
                 using (var conn = GetNewConnection())
-                using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM result WHERE azmon_id=@a AND (state >= 2 OR IFNULL(is_sent_to_server,0)=1) AND dav > 0", conn))
+                using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM result WHERE azmon_id=@a AND (state IN (2, 3) OR IFNULL(is_sent_to_server,0)=1) AND dav > 0", conn))
                 {
                     cmd.Parameters.AddWithValue("@a", azmonId);
                     return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
@@ -2075,7 +2075,7 @@ namespace MivoBex.Classes
             try
             {
                 using (var conn = GetNewConnection())
-                using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM result WHERE azmon_id=@a AND dav > 0 AND state NOT IN (4,10) AND IFNULL(vazp,0) <> 3", conn))
+                using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM result WHERE azmon_id=@a AND dav > 0 AND state NOT IN (4,10,12) AND IFNULL(vazp,0) <> 3", conn))
                 {
                     cmd.Parameters.AddWithValue("@a", azmonId);
                     return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
@@ -2438,7 +2438,7 @@ namespace MivoBex.Classes
                         SUM(CASE WHEN state = 12 AND IFNULL(vazp, 0) <> 3 THEN 1 ELSE 0 END) as upside_down,
                         SUM(CASE WHEN vazp = 3 AND (dav IS NULL OR dav = 0) THEN 1 ELSE 0 END) as white_image,
                         SUM(CASE WHEN IFNULL(vazp, 0) <> 3 AND state IN (4, 10, 12) THEN 1 ELSE 0 END) as unread,
-                        SUM(CASE WHEN state >= 2 THEN 1 ELSE 0 END) as sent,
+                        SUM(CASE WHEN state IN (2, 3) THEN 1 ELSE 0 END) as sent,
                         SUM(CASE WHEN state = 4 AND IFNULL(vazp, 0) <> 3 THEN 1 ELSE 0 END) as failed
                     FROM result 
                     WHERE azmon_id = @azmonId", conn))
@@ -2867,7 +2867,7 @@ namespace MivoBex.Classes
                     SUM(CASE WHEN state >= 1 AND state NOT IN (4, 10, 12) AND dav > 0 THEN 1 ELSE 0 END) as successful,
                     SUM(CASE WHEN state = 8 THEN 1 ELSE 0 END) as upside_down,
                     SUM(CASE WHEN vazp = 3 AND (dav IS NULL OR dav = 0) THEN 1 ELSE 0 END) as white_image,
-                    SUM(CASE WHEN state >= 2 THEN 1 ELSE 0 END) as saved
+                    SUM(CASE WHEN state IN (2, 3) THEN 1 ELSE 0 END) as saved
                 FROM result 
                 WHERE azmon_id = @azmonId", conn))
                 {
