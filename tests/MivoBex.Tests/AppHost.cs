@@ -2,14 +2,22 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using MivoBex.Classes;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MivoBex.Tests
 {
+    /// <summary>The app's tests share one collection, whose end stops the exam server's stand-in.</summary>
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppCollection.ServerStopper>
+    {
+        public sealed class ServerStopper : IDisposable
+        {
+            public void Dispose() => AppHost.StopServer();
+        }
+    }
+
     /// <summary>
     /// Starts the exam server's stand-in on a free loopback port and points the app's settings at it,
     /// as App.config does for the program, before DataManager is first used.
@@ -27,6 +35,7 @@ namespace MivoBex.Tests
             lock (Lock)
             {
                 if (_server != null && !_server.HasExited) return;
+                if (Directory.Exists(SetupDir)) Directory.Delete(SetupDir, true);
                 Directory.CreateDirectory(SetupDir);
                 int port;
                 var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -40,7 +49,6 @@ namespace MivoBex.Tests
                 var output = _server.StandardOutput;
                 output.ReadLine(); // "listening"
                 Task.Run(() => { while (output.ReadLine() != null) { } });
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => StopServer();
 
                 SetDataManager("_baseUrl", BaseUrl);
                 typeof(AppVersion).GetField("_setupBaseUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, BaseUrl + "/setup");
@@ -70,11 +78,7 @@ namespace MivoBex.Tests
             }
         }
 
-        /// <summary>A POST the way the client sends JSON, for looking at what the server holds.</summary>
-        public static string Post(string path, string json)
-        {
-            using (var http = new HttpClient())
-                return http.PostAsync(BaseUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-        }
+        /// <summary>The answers the server holds for a candidate, asked as the client asks (getPas).</summary>
+        public static string ServerAnswers(int azmonId, int dav) => DataManager.GetPasAsync(dav, azmonId).GetAwaiter().GetResult().pas;
     }
 }

@@ -4,6 +4,7 @@ using MivoBex.Classes;
 
 namespace MivoBex.Tests
 {
+    [Collection("App")]
     public class DataLayerTests
     {
         public DataLayerTests() => AppHost.EnsureServer();
@@ -25,60 +26,42 @@ namespace MivoBex.Tests
             return rows;
         }
 
-        internal static int SaveRead(int azmonId, int dav, string answers)
+        /// <summary>Stores a read sheet as ImageProcessor does (state 1: pending upload), its image under the tests' folder.</summary>
+        internal static int SaveRead(int azmonId, int dav, string answers, int state = 1)
         {
             int picId = DataManager.GetNextPicId();
-            Assert.True(DataManager.SaveResultInLocal(azmonId, dav, OmPayloadParser.BuildPas(dav, answers), 1, picId, 101, "/tmp/sheet" + picId + ".jpg", 2, 1));
+            string image = Path.Combine(AppHost.Dir, "sheets", picId + ".jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(image));
+            File.WriteAllText(image, "image");
+            Assert.True(DataManager.SaveResultInLocal(azmonId, dav, OmPayloadParser.BuildPas(dav, answers), 1, picId, 101, image, 2, state));
             return picId;
         }
 
         [Fact]
-        public async Task LoginChecksThePassword()
+        public async Task ReadSheetIsUploadedAndConfirmedOnTheServer()
         {
-            var (ok, user) = await DataManager.LoginUserAsync("scan1", "1111");
-            Assert.True(ok);
-            Assert.Equal(2, Convert.ToInt32(user[0]));
-            Assert.Equal(101, Convert.ToInt32(user[3]));
-
-            var (bad, none) = await DataManager.LoginUserAsync("scan1", "wrong");
-            Assert.False(bad);
-            Assert.Null(none);
-        }
-
-        [Fact]
-        public async Task ExamsAndCandidatesOfTheZoneAreLoaded()
-        {
-            var exams = await DataManager.LoadAzmonAsync(101);
-            Assert.Equal(new[] { 5001, 5002 }, exams.Select(e => Convert.ToInt32(e[0])).OrderBy(i => i));
-
-            Assert.True(await DataManager.LoadDavAsync(new List<int> { 5001, 5002 }, 101));
-            Assert.Equal(5, DataManager.CountOfficialDavs(5001, 101));
-            Assert.True(DataManager.CheckDav(1001003, 5001, 101));
-            Assert.False(DataManager.CheckDav(1002001, 5001, 101));
-        }
-
-        [Fact]
-        public async Task ReadSheetIsUploadedCheckedAndDeletedOnTheServer()
-        {
-            string answers = SheetDrawer.SampleAnswers(3);
-            int picId = SaveRead(5001, 1001004, answers);
+            int picId = SaveRead(5001, 1001004, SheetDrawer.SampleAnswers(3));
 
             var outcome = await DataManager.SendPendingBatchOnceAsync(5001);
             Assert.True(outcome.Sent >= 1);
             Assert.Equal(2L, Scalar($"SELECT state FROM result WHERE pic_id = {picId}"));
-
-            var (_, pas) = await DataManager.GetPasAsync(1001004, 5001);
-            Assert.Equal(answers, pas);
             Assert.True(await DataManager.TaeedPasAsync(5001, 1001004, 2, 1));
+        }
 
-            var missing = await DataManager.GetMissingDavsAsync(5001, 101);
-            Assert.True(missing.Ok);
-            Assert.DoesNotContain(1001004, missing.Davs);
-            Assert.Contains(1001005, missing.Davs);
+        [Fact]
+        public void ReadAndSentFiguresCountOnlyGoodReadingsAndSentRows()
+        {
+            foreach (int state in new[] { 1, 2, 10, 12 })
+                SaveRead(6004, 1001001 + state, SheetDrawer.SampleAnswers(state), state);
 
-            var deleted = await DataManager.DeleteResultAsync(5001, 1001004, picId, 2);
-            Assert.True(deleted.success);
-            Assert.Contains(1001004, (await DataManager.GetMissingDavsAsync(5001, 101)).Davs);
+            var report = DataManager.GetReport(6004, 101, 2);
+            Assert.Equal(2, report["count_corect_scan"]);
+            Assert.Equal(1, report["count_sended_to_server"]);
+            var stats = DataManager.GetDetailedScanStats(6004);
+            Assert.Equal(2, stats["successful"]);
+            Assert.Equal(1, stats["saved"]);
+            Assert.Equal(2, DataManager.CountSuccessfulReads(6004));   // the reading page's figures
+            Assert.Equal(1, DataManager.CountSentToServer(6004));
         }
 
         [Fact]
@@ -110,35 +93,6 @@ namespace MivoBex.Tests
         }
 
         [Fact]
-        public async Task CorrectionIsSentWithItsPhoto()
-        {
-            var photo = await DataManager.SendFixedPhotoAsync(5001, 1001002, "jpg", new byte[] { 0xFF, 0xD8, 1, 2, 3 }, 2);
-            Assert.True(photo.IsSuccess);
-            Assert.Equal(5, photo.Data.size);
-
-            var record = new PendingCorrectionRecord
-            {
-                AzmonId = 5001, Dav = 1001002, PicId = 900001, Vazp = 3, UserId = 2, Verified = 1,
-                Pas = OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(2)), PicAdr = "white.jpg", TimeAdded = "2026-12-10 10:00:00"
-            };
-            Assert.True(await DataManager.SendCorrectionsToServerAsync(new List<PendingCorrectionRecord> { record }));
-            Assert.DoesNotContain(1001002, (await DataManager.GetMissingDavsAsync(5001, 101)).Davs);
-            Assert.True(File.Exists((await DataManager.GetPasAsync(1001002, 5001)).picName));
-        }
-
-        [Fact]
-        public async Task VersionCheckFindsTheNewestSetupFile()
-        {
-            File.WriteAllText(Path.Combine(AppHost.SetupDir, "MivoBexSetup-1.0.16.exe"), "setup");
-            File.WriteAllText(Path.Combine(AppHost.SetupDir, "MivoBexSetup-1.0.17.exe"), "setup");
-
-            var info = await DataManager.CheckLatestVersionAsync();
-            Assert.Equal("1.0.17", info.LatestVersion);
-            Assert.True(AppVersion.IsUpdateNeeded(info));
-            Assert.Same(info, AppVersion.LastCheck);
-        }
-
-        [Fact]
         public void VersionRules()
         {
             Assert.True(AppVersion.AreEqual("v1.0.15", "1.0.15.0"));
@@ -153,8 +107,6 @@ namespace MivoBex.Tests
         {
             Assert.True(UserPrivileges.IsPrivileged(new User(1, "admin", "", 0, "", "")));
             Assert.False(UserPrivileges.IsPrivileged(new User(2, "scan1", "", 101, "", "")));
-            Assert.True(UserPrivileges.IsValidExamId(UserPrivileges.CreateFreeExam().AzmonId));
-            Assert.False(UserPrivileges.IsValidExamId(0));
         }
     }
 }

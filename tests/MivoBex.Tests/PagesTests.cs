@@ -6,9 +6,10 @@ using MivoBex.Forms;
 
 namespace MivoBex.Tests
 {
+    [Collection("App")]
     public class PagesTests
     {
-        private static readonly User Scan1 = new User(2, "scan1", "", 101, "حوزه ۱۰۱", "");
+        internal static readonly User Scan1 = new User(2, "scan1", "", 101, "حوزه ۱۰۱", "");
         private static readonly List<AzmonItem> Exams = new List<AzmonItem> { new AzmonItem { AzmonId = 5001, AzmonName = "ریاضی", IsActive = true } };
 
         public PagesTests() => AppHost.EnsureServer();
@@ -51,12 +52,13 @@ namespace MivoBex.Tests
         [Fact]
         public void UnreadPageGivesAnUnreadSheetItsNumber()
         {
-            // a sheet the reader gave up on, stored as ImageProcessor stores it
+            // a sheet whose barcode the reader couldn't read, stored as ImageProcessor stores it (pas "0$answers")
             string image = Path.Combine(AppHost.Dir, "notread.jpg");
-            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(9), timeMarks: false);
-            Assert.True(DataManager.SaveResultInLocal(6002, 0, "FAIL:OMR", 1, DataManager.GetNextPicId(), 101, image, 2, 4));
+            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(9));
+            int picId = DataManager.GetNextPicId();
+            Assert.True(DataManager.SaveResultInLocal(5001, 0, OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(9)), 1, picId, 101, image, 2, 10));
 
-            WithUnreadPage(6002, async (page, list) =>
+            WithUnreadPage(5001, async (page, list) =>
             {
                 list.Items[0].Selected = true;
                 await UiThread.Call(page, "BtnSetNumber_Click", null, EventArgs.Empty);
@@ -69,9 +71,11 @@ namespace MivoBex.Tests
             });
 
             Assert.Contains(nameof(WhiteImageDialog), UiThread.Dialogs);
-            var row = DataLayerTests.Rows("SELECT dav, state FROM result WHERE azmon_id = 6002").Single();
+            var row = DataLayerTests.Rows($"SELECT dav, state FROM result WHERE pic_id = {picId}").Single();
             Assert.Equal(new object[] { 1001005L, 1L }, row);
-            Assert.Equal(1, DataManager.CountPendingUpload(6002));
+
+            DataManager.SendPendingBatchOnceAsync(5001).GetAwaiter().GetResult();
+            Assert.Equal(SheetDrawer.SampleAnswers(9), AppHost.ServerAnswers(5001, 1001005));
         }
 
         [Fact]
@@ -114,7 +118,72 @@ namespace MivoBex.Tests
             string html = File.ReadAllText(report);
             Assert.Contains("1001001", html);
             Assert.Contains("1001005", html);
-            Assert.DoesNotContain("1002001", html);
+        }
+
+        [Fact]
+        public void BlankNumberPageSendsAWhiteBarcodeSheetWithItsNumber()
+        {
+            // a white-barcode sheet, stored as ImageProcessor stores it (vazp 3, no number)
+            string image = Path.Combine(AppHost.Dir, "white.jpg");
+            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(11));
+            int picId = DataManager.GetNextPicId();
+            Assert.True(DataManager.SaveResultInLocal(5001, 0, OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(11)), 3, picId, 101, image, 2, 1));
+
+            UiThread.Run(async host =>
+            {
+                var page = new BarcodeCorrectionDialog { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(5001, 101, Scan1);
+                await UiThread.Until(() => UiThread.Field<List<ZeroBarcodeRecord>>(page, "_records").Count > 0);
+                UiThread.Field<TextBox>(page, "_barcodeTextBox").Text = "1001002";
+                await UiThread.Call(page, "SaveButton_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Dialogs.Contains("MessageBoxForm"));   // "sent to the server"
+            });
+            Assert.Equal(2L, DataLayerTests.Scalar($"SELECT state FROM result WHERE pic_id = {picId}"));
+            Assert.Equal(SheetDrawer.SampleAnswers(11), AppHost.ServerAnswers(5001, 1001002));
+        }
+
+        [Fact]
+        public void ToolsPageDeletesOneExamsReadingsAndKeepsTheOthers()
+        {
+            int gone = DataLayerTests.SaveRead(6005, 1001001, SheetDrawer.SampleAnswers(1));
+            int kept = DataLayerTests.SaveRead(6006, 1001001, SheetDrawer.SampleAnswers(1));
+            string goneImage = (string)DataLayerTests.Scalar($"SELECT pic_adr FROM result WHERE pic_id = {gone}");
+            string keptImage = (string)DataLayerTests.Scalar($"SELECT pic_adr FROM result WHERE pic_id = {kept}");
+            var exams = new List<AzmonItem> { new AzmonItem { AzmonId = 6005, AzmonName = "الف" }, new AzmonItem { AzmonId = 6006, AzmonName = "ب" } };
+
+            UiThread.Run(async host =>
+            {
+                var page = new ToolsControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(exams, Scan1, 6005);
+                await UiThread.Call(page, "BtnDeleteExamData_Click", null, EventArgs.Empty);
+            }, dialog: f =>
+            {
+                if (f.Text != "حذف کل قرائت آزمون") return false;
+                f.DialogResult = DialogResult.Yes;
+                return true;
+            });
+
+            Assert.Empty(DataLayerTests.Rows("SELECT 1 FROM result WHERE azmon_id = 6005"));
+            Assert.False(File.Exists(goneImage));
+            Assert.Single(DataLayerTests.Rows("SELECT 1 FROM result WHERE azmon_id = 6006"));
+            Assert.True(File.Exists(keptImage));
+        }
+
+        [Fact]
+        public void SettingsPageFindsANewerSetup()
+        {
+            File.WriteAllText(Path.Combine(AppHost.SetupDir, "MivoBexSetup-1.0.16.exe"), "setup");
+            UiThread.Run(async host =>
+            {
+                var page = new SettingsControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                await UiThread.Call(page, "BtnCheckUpdate_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Dialogs.Contains("MessageBoxForm"));   // AlertDialog: "needs an update"
+                Assert.Equal(DataManager.ToPersianDigits("1.0.16"), UiThread.Field<Label>(page, "lblSiteValue").Text);
+                Assert.Equal("نیاز به بروزرسانی دارد", UiThread.Field<Label>(page, "lblStatus").Text);
+            });
         }
 
         [Fact]

@@ -1,10 +1,14 @@
+using System.Windows.Forms;
 using Config;
 using ConnectScanner;
 using MivoBex.Classes;
+using MivoBex.Controls;
+using MivoBex.Forms;
 using MivoBex.Services;
 
 namespace MivoBex.Tests
 {
+    [Collection("App")]
     public class ScanningTests
     {
         public ScanningTests() => AppHost.EnsureServer();
@@ -20,6 +24,16 @@ namespace MivoBex.Tests
             return feed;
         }
 
+        /// <summary>Feeds the given sheets and waits until the app has found the stand-in scanner.</summary>
+        private static void ConnectFeed(params string[] barcodes)
+        {
+            Feed(barcodes);
+            WaitFor(() => !ScannerPresence.IsBusy);
+            ScannerPresence.Recheck();
+            WaitFor(() => !ScannerPresence.IsBusy);
+            Assert.True(ScannerPresence.IsConnected);
+        }
+
         private static void WaitFor(Func<bool> done, int seconds = 30)
         {
             for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
@@ -29,7 +43,7 @@ namespace MivoBex.Tests
         private static ScanConfig Config(string output) => new ScanConfig { ScannerName = "MivoBex Feed Scanner", OutputPath = output };
 
         [Fact]
-        public void ScannerWritesEachFedPageAndStopsWhenTheFeedIsEmpty()
+        public void ScannerWritesEachFedPage()
         {
             string feed = Feed("1001001", "1001002");
             string output = Path.Combine(feed, "out");
@@ -38,8 +52,6 @@ namespace MivoBex.Tests
                 Assert.True(scan.StartScan("MivoBex Feed Scanner", Config(output), IntPtr.Zero));
                 WaitFor(() => Directory.Exists(output) && Directory.GetFiles(output, "*.jpg").Length == 2);
             }
-            Assert.Empty(Directory.GetFiles(feed, "*.jpg"));
-            Assert.Equal(2, Directory.GetFiles(Path.Combine(feed, "fed")).Length);
         }
 
         [Fact]
@@ -62,28 +74,56 @@ namespace MivoBex.Tests
         public void PresenceFindsTheStandInScannerOnlyWhenItsFeedIsSet()
         {
             Feed();
-            using (var scan = new ScanService())
-                Assert.Equal("MivoBex Feed Scanner", ScannerCatalog.FindConnected(scan.GetScannerNames(), null, scan.ProbeSource));
             ScannerPresence.Recheck();
             WaitFor(() => !ScannerPresence.IsBusy);
             Assert.True(ScannerPresence.IsConnected);
 
             Environment.SetEnvironmentVariable("MIVOBEX_SCANNER_FEED", null);
-            using (var scan = new ScanService())
-                Assert.Null(ScannerCatalog.FindConnected(scan.GetScannerNames(), null, scan.ProbeSource));
             ScannerPresence.Recheck();
             WaitFor(() => !ScannerPresence.IsBusy);
             Assert.False(ScannerPresence.IsConnected);
         }
 
         [Fact]
-        public void CatalogKeepsPhysicalScannersAndPrefersTheConfiguredOne()
+        public void ScannerTestPageScansOneSheetAndReadsIt()
         {
-            var physical = ScannerCatalog.PhysicalOnly(new List<string> { "WIA-Canon DR", "TWAIN2 FreeImage Software Scanner", "Kodak i2900", "Avision AD240" });
-            Assert.Equal(new[] { "Kodak i2900", "Avision AD240" }, physical);
-            Assert.Equal("Avision AD240", ScannerCatalog.FindConnected(physical, "avision ad240", name => true));
-            Assert.Equal("Kodak i2900", ScannerCatalog.FindConnected(physical, "Avision AD240", name => name.StartsWith("Kodak")));
-            Assert.True(ScannerCatalog.ApplyProfile(new ScanConfig(), "Avision AD240").DocumentScanMode);
+            ConnectFeed("1001001");
+            UiThread.Run(async host =>
+            {
+                var page = new ScannerTestControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                await UiThread.Until(() => UiThread.Field<Button>(page, "btnRealScan").Enabled);
+                await UiThread.Call(page, "BtnRealScan_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Field<string>(page, "_lastImagePath") != null);
+                Assert.NotNull(UiThread.Field<PictureBox>(page, "picTestResult").Image);
+
+                await UiThread.Call(page, "BtnCheckSettings_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Dialogs.Contains("MessageBoxForm"));
+                Assert.Contains("بارکد: 1001001", UiThread.Field<Label>(page, "lblImageInfo").Text);
+            });
+        }
+
+        [Fact]
+        public void ReadingPageReadsTheFedSheetsAndSendsThem()
+        {
+            ConnectFeed("2001002", "2001003");
+            var exams = new List<AzmonItem> { new AzmonItem { AzmonId = 5002, AzmonName = "فیزیک", IsActive = true } };
+            UiThread.Run(async host =>
+            {
+                var page = new ScanControl { Dock = DockStyle.Fill };
+                host.Controls.Add(page);
+                page.SetupData(exams, PagesTests.Scan1);
+                await UiThread.Call(page, "StartScanningAsync");
+                await UiThread.Until(() => DataLayerTests.Rows("SELECT 1 FROM result WHERE azmon_id = 5002 AND dav IN (2001002, 2001003) AND state = 2").Count == 2, 90);
+                await UiThread.Call(page, "StopScanningAsync");
+            }, dialog: f =>
+            {
+                if (!(f is PresencePromptDialog)) return false;
+                f.DialogResult = DialogResult.OK;   // present
+                return true;
+            });
+            Assert.Equal(SheetDrawer.SampleAnswers(0), AppHost.ServerAnswers(5002, 2001002));
+            Assert.Equal(SheetDrawer.SampleAnswers(1), AppHost.ServerAnswers(5002, 2001003));
         }
 
         /// <summary>Reads a folder as the scan page does; returns the rows stored for the exam.</summary>

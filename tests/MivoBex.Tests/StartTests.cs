@@ -5,6 +5,7 @@ using MivoBex.Forms;
 
 namespace MivoBex.Tests
 {
+    [Collection("App")]
     public class StartTests
     {
         public StartTests() => AppHost.EnsureServer();
@@ -39,6 +40,26 @@ namespace MivoBex.Tests
             Assert.Equal("حوزه ۱۰۱ تهران", form.CurrentUser.HozeName);
             Assert.True(SessionStore.TryGet(out var name, out var pass));
             Assert.Equal(("scan1", "1111"), (name, pass));
+        }
+
+        [Fact]
+        public void MainWindowLoadsTheZoneExamsAndCandidates()
+        {
+            DataLayerTests.Rows("DELETE FROM tbl_dav");
+            UiStateStore.RememberWhatsNew(AppVersion.Current);
+            List<int> exams = null;
+            UiThread.Run(async host =>
+            {
+                var main = new MainForm(PagesTests.Scan1);
+                main.Show();
+                try
+                {
+                    await UiThread.Until(() => DataManager.CountOfficialDavs(5001, 101) == 5);
+                    exams = main._azmonList.Select(a => a.AzmonId).OrderBy(i => i).ToList();
+                }
+                finally { main.Close(); }
+            });
+            Assert.Equal(new[] { 5001, 5002 }, exams);
         }
 
         private static User TryAutoLogin() =>

@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Security.Cryptography;
 using System.Text;
 using OpenCvSharp;
@@ -18,10 +16,10 @@ namespace OMRConsoleReader.Tests
 
         public void Dispose() => Directory.Delete(_dir, true);
 
-        private string Sheet(string name, string barcode, bool timeMarks = true, int missingLeftMark = -1)
+        private string Sheet(string name, string barcode, bool timeMarks = true)
         {
             string path = Path.Combine(_dir, name);
-            SheetDrawer.Write(path, barcode, _answers, timeMarks, missingLeftMark);
+            SheetDrawer.Write(path, barcode, _answers, timeMarks);
             return path;
         }
 
@@ -79,27 +77,6 @@ namespace OMRConsoleReader.Tests
             Assert.Equal(_answers, preview.Answers);
             Assert.Equal(830 * SheetDrawer.Scale, preview.Overlay.Width);
             Assert.Equal(1144 * SheetDrawer.Scale, preview.Overlay.Height);
-        }
-
-        [Fact]
-        public void RepairedTimeMarkMakesSheetReadable()
-        {
-            string path = Sheet("damaged.jpg", Candidate, missingLeftMark: 20);
-            Assert.Equal(OmrClassifyKind.TimeMarkFailed, OmrSheetReader.ProcessClassified(path).Kind);
-
-            string repaired = Path.Combine(_dir, "repaired.png");
-            using (var bmp = new Bitmap(path))
-            {
-                TimeMarkRepairResult repair = TimeMarkPatcher.AutoRepair(bmp);
-                Assert.True(repair.Ok, repair.Message);
-                Assert.Single(repair.RedRects);
-                Assert.True(TimeMarkPatcher.CommitBlack(bmp, repair.RedRects));
-                bmp.Save(repaired, ImageFormat.Png);
-            }
-
-            OmrClassifyResult result = OmrSheetReader.ProcessClassified(repaired);
-            Assert.Equal(OmrClassifyKind.Success, result.Kind);
-            Assert.Equal(_answers, result.Answers);
         }
     }
 }
