@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 dotnet build MivoBex.sln -v q -nologo
 mkdir -p feed setup
 export MIVOBEX_SCANNER_FEED="${MIVOBEX_SCANNER_FEED-$PWD/feed}"
-export DESKTOP_SESSION=KDE
+export DESKTOP_SESSION=KDE   # Mono then skips GTK2, which clashes with the GTK3 that OpenCV loads
 mono stubs/ExamServer/bin/Debug/net48/ExamServer.exe http://127.0.0.1:5080/ stubs/ExamServer/data.json setup &
 server=$!
 trap 'kill $server' EXIT

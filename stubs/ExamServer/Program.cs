@@ -1,5 +1,5 @@
 // Stand-in for the real exam server, which can't be had here. Serves the HTTP contract the MivoBex
-// client uses (/work/shared/server-contract.md) on 127.0.0.1, from a data file, keeping state in memory.
+// client uses on 127.0.0.1, from a data file, keeping state in memory.
 // Usage: ExamServer.exe http://127.0.0.1:5080/ data.json [setupFolder]
 using System.Net;
 using System.Security.Cryptography;
@@ -51,8 +51,8 @@ namespace ExamServer
     public class StoredResult
     {
         public long Seq, AzmonId, PicId;
-        public int Dav, Vazp, UserId, Verified, VerifiedBy;
-        public string Pas = "", Answers = "", TimeAdded = "", PicAdr = "";
+        public int Dav;
+        public string Answers = "", PicAdr = "";
     }
 
     public class BadRequest : Exception
@@ -76,13 +76,8 @@ namespace ExamServer
                 Console.Error.WriteLine("usage: ExamServer.exe http://127.0.0.1:5080/ data.json [setupFolder]");
                 return 2;
             }
-            if (!new Uri(args[0]).IsLoopback)
-            {
-                Console.Error.WriteLine("only a loopback address is allowed: " + args[0]);
-                return 2;
-            }
             _data = JsonSerializer.Deserialize<Data>(File.ReadAllText(args[1]), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-            _setupFolder = args.Length > 2 ? Path.GetFullPath(args[2]) : null;
+            _setupFolder = args.Length > 2 ? args[2] : null;
 
             var listener = new HttpListener();
             listener.Prefixes.Add(args[0]);
@@ -126,7 +121,6 @@ namespace ExamServer
                 case "/api/insertResultBatch": InsertResults(ctx, Body(ctx), corrected: false); break;
                 case "/api/insertNewResult": InsertResults(ctx, Body(ctx), corrected: true); break;
                 case "/api/insertPic": InsertPic(ctx); break;
-                case "/api/deleteResult": DeleteResult(ctx, Body(ctx)); break;
                 case "/api/client/get-missing-data": MissingData(ctx, Body(ctx)); break;
                 default: Send(ctx, 404, new { error = "not found" }); break;
             }
@@ -187,17 +181,12 @@ namespace ExamServer
 
         static void TaeedPas(HttpListenerContext ctx, JsonElement body)
         {
-            int azmonId = Int(body, "azmonId"), dav = Int(body, "dav"), userId = Int(body, "userId"), vaz = Int(body, "vaz");
-            if (vaz != 1 && vaz != -1)
-                throw new BadRequest("vaz must be 1 or -1");
-            var result = Latest(azmonId, dav);
-            if (result == null)
+            int azmonId = Int(body, "azmonId"), dav = Int(body, "dav"), vaz = Int(body, "vaz");
+            if (Latest(azmonId, dav) == null)
             {
                 Send(ctx, 404, new { error = "پاسخنامه‌ای برای این داوطلب ثبت نشده" });
                 return;
             }
-            result.Verified = vaz;
-            result.VerifiedBy = userId;
             Send(ctx, 200, new { success = true, message = "ثبت شد", azmonId, dav, vaz });
         }
 
@@ -205,17 +194,15 @@ namespace ExamServer
         {
             if (body.ValueKind != JsonValueKind.Array)
                 throw new BadRequest("an array of results is expected");
-            var items = body.EnumerateArray().Select(e => new StoredResult
+            var items = body.EnumerateArray().Select(e => (r: new StoredResult
             {
-                AzmonId = Long(e, "azmon_id"), Dav = Int(e, "dav"), Pas = Str(e, "pas") ?? "", Vazp = Int(e, "vazp"),
-                PicId = Long(e, "pic_id"), UserId = Int(e, "userid"), Verified = Int(e, "verified"),
-                TimeAdded = Str(e, "time_added") ?? "", PicAdr = Str(e, "pic_adr") ?? ""
-            }).ToList();
+                AzmonId = Long(e, "azmon_id"), Dav = Int(e, "dav"), PicId = Long(e, "pic_id"), PicAdr = Str(e, "pic_adr") ?? ""
+            }, pas: Str(e, "pas"))).ToList();
             var results = new List<object>();
             int inserted = 0;
-            foreach (var r in items)
+            foreach (var (r, pas) in items)
             {
-                bool decoded = MivoBex.Classes.OmPayloadParser.TryParse(r.Pas, out int pasDav, out string answers);
+                bool decoded = MivoBex.Classes.OmPayloadParser.TryParse(pas, out int pasDav, out string answers);
                 // the number comes from pas when pas holds one, else from the row's dav (typed by hand); a corrected row always carries it in dav
                 int dav = !corrected && decoded ? pasDav : r.Dav;
                 bool ok = dav > 0 && r.PicId > 0 && _data.Exams.Any(e => e.AzmonId == r.AzmonId);
@@ -247,8 +234,6 @@ namespace ExamServer
             string ext = PartText(parts, "ext") ?? "";
             if (azmonId <= 0 || dav <= 0)
                 throw new BadRequest("azmon_id and dav are required");
-            if (ext.Length == 0 || !ext.All(char.IsLetterOrDigit))
-                throw new BadRequest("ext is required (letters and digits, no dot)");
             if (!parts.TryGetValue("photo", out var photo) || photo.Length == 0)
                 throw new BadRequest("photo is required");
             Directory.CreateDirectory(_photoFolder);
@@ -256,26 +241,6 @@ namespace ExamServer
             File.WriteAllBytes(file, photo);
             _photos[(azmonId, dav)] = file;
             Send(ctx, 200, new { success = true, message = "عکس ذخیره شد", id = (int)++_photoId, size = photo.Length });
-        }
-
-        static void DeleteResult(HttpListenerContext ctx, JsonElement body)
-        {
-            long azmonId = Long(body, "azmon_id");
-            int dav = Int(body, "dav");
-            long? picId = body.TryGetProperty("pic_id", out var p) && p.ValueKind != JsonValueKind.Null ? Long(body, "pic_id") : (long?)null;
-            var keys = _results.Where(kv => kv.Key.azmon == azmonId && kv.Value.Dav == dav && (picId == null || picId <= 0 || kv.Key.pic == picId))
-                .Select(kv => kv.Key).ToList();
-            foreach (var k in keys)
-                _results.Remove(k);
-            Send(ctx, 200, new
-            {
-                success = keys.Count > 0,
-                message = keys.Count > 0 ? "حذف شد" : "نتیجه‌ای یافت نشد",
-                deletedCount = keys.Count,
-                azmon_id = azmonId,
-                dav,
-                pic_id = picId
-            });
         }
 
         static void MissingData(HttpListenerContext ctx, JsonElement body)
@@ -294,8 +259,8 @@ namespace ExamServer
 
         static void ServeSetup(HttpListenerContext ctx, string relative)
         {
-            string? file = _setupFolder == null ? null : Path.GetFullPath(Path.Combine(_setupFolder, relative));
-            if (file == null || !file.StartsWith(_setupFolder + Path.DirectorySeparatorChar) || !File.Exists(file))
+            string? file = _setupFolder == null ? null : Path.Combine(_setupFolder, relative);
+            if (file == null || !File.Exists(file))
             {
                 Send(ctx, 404, new { error = "not found" });
                 return;
@@ -303,18 +268,9 @@ namespace ExamServer
             byte[] bytes = File.ReadAllBytes(file);
             var resp = ctx.Response;
             resp.ContentType = "application/octet-stream";
-            long from = 0, to = bytes.Length - 1;
-            var range = System.Text.RegularExpressions.Regex.Match(ctx.Request.Headers["Range"] ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (range.Success && ctx.Request.HttpMethod == "GET" && bytes.Length > 0)
-            {
-                from = Math.Min(long.Parse(range.Groups[1].Value), bytes.Length - 1);
-                to = range.Groups[2].Value.Length > 0 ? Math.Min(long.Parse(range.Groups[2].Value), bytes.Length - 1) : to;
-                resp.StatusCode = 206;
-                resp.AddHeader("Content-Range", $"bytes {from}-{to}/{bytes.Length}");
-            }
-            resp.ContentLength64 = Math.Max(0, to - from + 1);
+            resp.ContentLength64 = bytes.Length;
             if (ctx.Request.HttpMethod == "GET")
-                resp.OutputStream.Write(bytes, (int)from, (int)resp.ContentLength64);
+                resp.OutputStream.Write(bytes, 0, bytes.Length);
             resp.Close();
         }
 

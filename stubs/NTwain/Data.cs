@@ -18,20 +18,10 @@ namespace NTwain.Data
         private TWFix32(double value) { _value = value; }
         public static implicit operator TWFix32(double value) => new TWFix32(value);
         public static implicit operator TWFix32(int value) => new TWFix32(value);
-        public override string ToString() => _value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public class TWIdentity
     {
-        private readonly string _product;
-        private TWIdentity(string product) { _product = product; }
-
-        public static TWIdentity CreateFromAssembly(DataGroups supportedGroups, Assembly assembly)
-        {
-            var name = assembly.GetName();
-            return new TWIdentity(name.Name + " " + name.Version + " (" + supportedGroups + ")");
-        }
-
-        public override string ToString() => _product;
+        public static TWIdentity CreateFromAssembly(DataGroups supportedGroups, Assembly assembly) => new TWIdentity();
     }
 }

@@ -49,14 +49,20 @@ namespace MivoBex.Tests
                 await job(page, list);
             }, dialog);
 
+        /// <summary>A sheet without a readable number, stored for exam 5001 as ImageProcessor stores it (pas "0$answers").</summary>
+        private static int StoreSheetWithoutNumber(string name, int seed, int vazp, int state)
+        {
+            string image = Path.Combine(AppHost.Dir, name);
+            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(seed));
+            int picId = DataManager.GetNextPicId();
+            Assert.True(DataManager.SaveResultInLocal(5001, 0, OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(seed)), vazp, picId, 101, image, 2, state));
+            return picId;
+        }
+
         [Fact]
         public void UnreadPageGivesAnUnreadSheetItsNumber()
         {
-            // a sheet whose barcode the reader couldn't read, stored as ImageProcessor stores it (pas "0$answers")
-            string image = Path.Combine(AppHost.Dir, "notread.jpg");
-            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(9));
-            int picId = DataManager.GetNextPicId();
-            Assert.True(DataManager.SaveResultInLocal(5001, 0, OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(9)), 1, picId, 101, image, 2, 10));
+            int picId = StoreSheetWithoutNumber("notread.jpg", 9, 1, 10);   // barcode unreadable
 
             WithUnreadPage(5001, async (page, list) =>
             {
@@ -123,11 +129,7 @@ namespace MivoBex.Tests
         [Fact]
         public void BlankNumberPageSendsAWhiteBarcodeSheetWithItsNumber()
         {
-            // a white-barcode sheet, stored as ImageProcessor stores it (vazp 3, no number)
-            string image = Path.Combine(AppHost.Dir, "white.jpg");
-            SheetDrawer.Write(image, null, SheetDrawer.SampleAnswers(11));
-            int picId = DataManager.GetNextPicId();
-            Assert.True(DataManager.SaveResultInLocal(5001, 0, OmPayloadParser.BuildPas(0, SheetDrawer.SampleAnswers(11)), 3, picId, 101, image, 2, 1));
+            int picId = StoreSheetWithoutNumber("white.jpg", 11, 3, 1);   // white barcode: new number
 
             UiThread.Run(async host =>
             {

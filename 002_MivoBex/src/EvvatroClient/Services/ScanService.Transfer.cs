@@ -91,7 +91,7 @@ namespace ConnectScanner
             }
         }
 
-        /// <summary>منبع را با UI خود درایور باز می‌کند و تا بسته شدن آن (غیرفعال شدن منبع) صبر می‌کند.</summary>
+        /// <summary>منبع را با UI خود درایور باز می‌کند و تا بسته شدن آن (غیرفعال شدن منبع) صبر می‌کند، حداکثر ۱۰ ثانیه.</summary>
         private bool TryOpenDriverSettingsUiOnce(string scannerName, IntPtr parentHwnd)
         {
             if (!OpenNamedSource(scannerName))

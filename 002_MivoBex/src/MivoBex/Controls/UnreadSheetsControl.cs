@@ -215,7 +215,7 @@ namespace MivoBex.Controls
             CloseRequested?.Invoke(this, EventArgs.Empty);
         }
 
-        private static Button MakeButton(string text, Color back, int x, int width, EventHandler click)
+        internal static Button MakeButton(string text, Color back, int x, int width, EventHandler click)
         {
             var b = new Button
             {

@@ -192,24 +192,6 @@ namespace MivoBex.Controls
                 dlg.ShowDialog(this);
         }
 
-        private static Button MakeButton(string text, Color back, int x, EventHandler click)
-        {
-            var b = new Button
-            {
-                Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                BackColor = back,
-                FlatStyle = FlatStyle.Flat,
-                Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
-                ForeColor = Color.White,
-                Location = new Point(x, 7),
-                Size = new Size(135, 30),
-                Text = text,
-                UseVisualStyleBackColor = false
-            };
-            b.Click += click;
-            return b;
-        }
-
         private void InitializeComponent()
         {
             SuspendLayout();
@@ -237,9 +219,9 @@ namespace MivoBex.Controls
 
             picSheet = new PictureBox { BackColor = Color.FromArgb(236, 240, 241), Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom };
 
-            btnRight = MakeButton("✔ قرائت صحیح است", Color.FromArgb(39, 174, 96), 750, BtnRight_Click);
-            btnWrong = MakeButton("✖ قرائت غلط است", Color.FromArgb(192, 57, 43), 608, BtnWrong_Click);
-            btnServerCheck = MakeButton("🔎 کنترل از سرور", Color.FromArgb(52, 73, 94), 466, BtnServerCheck_Click);
+            btnRight = UnreadSheetsControl.MakeButton("✔ قرائت صحیح است", Color.FromArgb(39, 174, 96), 750, 135, BtnRight_Click);
+            btnWrong = UnreadSheetsControl.MakeButton("✖ قرائت غلط است", Color.FromArgb(192, 57, 43), 608, 135, BtnWrong_Click);
+            btnServerCheck = UnreadSheetsControl.MakeButton("🔎 کنترل از سرور", Color.FromArgb(52, 73, 94), 466, 135, BtnServerCheck_Click);
             lblStatus = new Label { Anchor = AnchorStyles.Top | AnchorStyles.Right | AnchorStyles.Left, Font = new Font("Segoe UI", 8.5f), ForeColor = ThemeManager.TextColor, Location = new Point(7, 12), Size = new Size(452, 20), TextAlign = ContentAlignment.MiddleRight };
             pnlBottom = new Panel { BackColor = Color.White, Dock = DockStyle.Bottom, Size = new Size(900, 44) };
             pnlBottom.Controls.AddRange(new Control[] { btnRight, btnWrong, btnServerCheck, lblStatus });

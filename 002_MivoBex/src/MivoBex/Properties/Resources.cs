@@ -1,6 +1,6 @@
 namespace MivoBex.Properties
 {
-    /// <summary>منابع برنامه. لوگو: جای‌نگهدار سفید تا تصویر لوگوی واقعی اضافه شود.</summary>
+    /// <summary>منابع برنامه. لوگو: یک آیکون سفید خالی (جای‌نگهدار).</summary>
     internal static class Resources
     {
         internal static Bitmap Icon
