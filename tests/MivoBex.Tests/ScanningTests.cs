@@ -73,10 +73,7 @@ namespace MivoBex.Tests
         [Fact]
         public void PresenceFindsTheStandInScannerOnlyWhenItsFeedIsSet()
         {
-            Feed();
-            ScannerPresence.Recheck();
-            WaitFor(() => !ScannerPresence.IsBusy);
-            Assert.True(ScannerPresence.IsConnected);
+            ConnectFeed();
 
             Environment.SetEnvironmentVariable("MIVOBEX_SCANNER_FEED", null);
             ScannerPresence.Recheck();
