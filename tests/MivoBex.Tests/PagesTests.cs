@@ -34,8 +34,26 @@ namespace MivoBex.Tests
                 Assert.NotNull(UiThread.Field<PictureBox>(page, "picSheet").Image);
 
                 await UiThread.Call(page, "MarkAsync", -1);
+
+                // the server check: the photo searched for goes up under its own number, though the box was edited since
+                await DataManager.SendPendingBatchOnceAsync(5001);
+                var check = new ImageShowDialog(5001, Scan1);
+                check.Show();
+                UiThread.Field<TextBox>(check, "txtDav").Text = "1001003";
+                await UiThread.Call(check, "BtnSearch_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Field<Button>(check, "btnSendToServer").Enabled);
+                UiThread.Field<TextBox>(check, "txtDav").Text = "1001002";
+                await UiThread.Call(check, "BtnSendToServer_Click", null, EventArgs.Empty);
+                await UiThread.Until(() => UiThread.Field<Button>(check, "btnSendToServer").Text == "✓ ارسال شد");
+                check.Close();
+            }, dialog: f =>
+            {
+                if (f.Text != "تأیید ارسال") return false;
+                f.DialogResult = DialogResult.Yes;
+                return true;
             });
             Assert.Equal(-1L, DataLayerTests.Scalar($"SELECT vazp FROM result WHERE pic_id = {picId}"));
+            Assert.EndsWith("photo_5001_1001003.jpg", DataManager.GetPasAsync(1001003, 5001).GetAwaiter().GetResult().picName);
         }
 
         private static void WithUnreadPage(int azmonId, Func<UnreadSheetsControl, ListView, Task> job, Func<Form, bool> dialog = null) =>
@@ -130,19 +148,30 @@ namespace MivoBex.Tests
         public void BlankNumberPageSendsAWhiteBarcodeSheetWithItsNumber()
         {
             int picId = StoreSheetWithoutNumber("white.jpg", 11, 3, 1);   // white barcode: new number
+            int nextPicId = StoreSheetWithoutNumber("white2.jpg", 12, 3, 1);
 
             UiThread.Run(async host =>
             {
                 var page = new BarcodeCorrectionDialog { Dock = DockStyle.Fill };
                 host.Controls.Add(page);
                 page.SetupData(5001, 101, Scan1);
-                await UiThread.Until(() => UiThread.Field<List<ZeroBarcodeRecord>>(page, "_records").Count > 0);
-                UiThread.Field<TextBox>(page, "_barcodeTextBox").Text = "1001002";
+                await UiThread.Until(() => UiThread.Field<List<ZeroBarcodeRecord>>(page, "_records").Count == 2);
+                var box = UiThread.Field<TextBox>(page, "_barcodeTextBox");
+                box.Text = "1001002";
+                await UiThread.Call(page, "SaveButton_Click", null, EventArgs.Empty);
+                await UiThread.Call(page, "SaveButton_Click", null, EventArgs.Empty);   // pressed again while the save awaits
+                await UiThread.Until(() => UiThread.Field<int>(page, "_currentIndex") == 1);
+                await Task.Delay(1500);
+                Assert.Empty(UiThread.Dialogs);   // the second sheet is not taken as done
+
+                box.Text = "1001001";
                 await UiThread.Call(page, "SaveButton_Click", null, EventArgs.Empty);
                 await UiThread.Until(() => UiThread.Dialogs.Contains("MessageBoxForm"));   // "sent to the server"
             });
             Assert.Equal(2L, DataLayerTests.Scalar($"SELECT state FROM result WHERE pic_id = {picId}"));
+            Assert.Equal(2L, DataLayerTests.Scalar($"SELECT state FROM result WHERE pic_id = {nextPicId}"));
             Assert.Equal(SheetDrawer.SampleAnswers(11), AppHost.ServerAnswers(5001, 1001002));
+            Assert.Equal(SheetDrawer.SampleAnswers(12), AppHost.ServerAnswers(5001, 1001001));
         }
 
         [Fact]
@@ -154,11 +183,17 @@ namespace MivoBex.Tests
             string keptImage = (string)DataLayerTests.Scalar($"SELECT pic_adr FROM result WHERE pic_id = {kept}");
             var exams = new List<AzmonItem> { new AzmonItem { AzmonId = 6005, AzmonName = "الف" }, new AzmonItem { AzmonId = 6006, AzmonName = "ب" } };
 
+            string queued = Path.Combine(MivoBex.Services.PathManager.GetScanQueueDir(), "queued.jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(queued));
+            File.WriteAllText(queued, "image");
+
             UiThread.Run(async host =>
             {
                 var page = new ToolsControl { Dock = DockStyle.Fill };
                 host.Controls.Add(page);
                 page.SetupData(exams, Scan1, 6005);
+                File.Delete(queued);
+                Assert.NotEmpty(UiThread.Field<ListBox>(page, "lstFiles").Items);   // the first folder's files are listed
                 await UiThread.Call(page, "BtnDeleteExamData_Click", null, EventArgs.Empty);
             }, dialog: f =>
             {

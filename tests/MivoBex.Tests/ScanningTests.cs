@@ -47,9 +47,11 @@ namespace MivoBex.Tests
         {
             string feed = Feed("1001001", "1001002");
             string output = Path.Combine(feed, "out");
+            var config = Config(output);
+            config.FileNameRule = "{Date}";   // a rule without counter or time: still one file a page
             using (var scan = new ScanService())
             {
-                Assert.True(scan.StartScan("MivoBex Feed Scanner", Config(output), IntPtr.Zero));
+                Assert.True(scan.StartScan("MivoBex Feed Scanner", config, IntPtr.Zero));
                 WaitFor(() => Directory.Exists(output) && Directory.GetFiles(output, "*.jpg").Length == 2);
             }
         }

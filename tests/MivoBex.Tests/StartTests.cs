@@ -40,6 +40,7 @@ namespace MivoBex.Tests
             Assert.Equal("حوزه ۱۰۱ تهران", form.CurrentUser.HozeName);
             Assert.True(SessionStore.TryGet(out var name, out var pass));
             Assert.Equal(("scan1", "1111"), (name, pass));
+            Assert.DoesNotContain("1111", File.ReadAllLines(Path.Combine(MivoBex.Services.PathManager.GetAppDir(), "DB", "session.dat")));   // kept protected, not in clear
         }
 
         [Fact]

@@ -1183,7 +1183,8 @@ namespace MivoBex.Controls
                     using (FileStream fs = new FileStream(lastPic, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         var old = picPreview.Image;
-                        picPreview.Image = new Bitmap(Image.FromStream(fs));
+                        using (var decoded = Image.FromStream(fs))
+                            picPreview.Image = new Bitmap(decoded);
                         old?.Dispose();
                     }
                 }
@@ -1552,7 +1553,8 @@ namespace MivoBex.Controls
                 using (FileStream fs = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     var old = picPreview.Image;
-                    picPreview.Image = new Bitmap(Image.FromStream(fs));
+                    using (var decoded = Image.FromStream(fs))
+                        picPreview.Image = new Bitmap(decoded);
                     old?.Dispose();
                 }
             }

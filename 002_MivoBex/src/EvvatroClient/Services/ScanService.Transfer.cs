@@ -76,9 +76,12 @@ namespace ConnectScanner
 
         private string NextOutputPath()
         {
+            string rule = string.IsNullOrWhiteSpace(currentConfig.FileNameRule) ? "{Date}_{Time}_{Counter}" : currentConfig.FileNameRule;
+            if (!rule.Contains("{Counter}") && !rule.Contains("{Time}"))
+                rule += "_{Counter}";   // بدون آن نام هر صفحه تکراری می‌شود
             for (int counter = _acceptedPages + 1; ; counter++)
             {
-                string name = (string.IsNullOrWhiteSpace(currentConfig.FileNameRule) ? "{Date}_{Time}_{Counter}" : currentConfig.FileNameRule)
+                string name = rule
                     .Replace("{Date}", DateTime.Now.ToString("yyyyMMdd"))
                     .Replace("{Time}", DateTime.Now.ToString("HHmmssfff"))
                     .Replace("{Counter}", counter.ToString().PadLeft(Math.Max(1, currentConfig.CounterPadding), '0'))

@@ -27,6 +27,7 @@ namespace MivoBex.Forms
         private bool _keepTopBand = true;
         private bool _applyingTopBand = false; // re-entrancy guard
         private bool _isDragging = false;
+        private bool _saving = false; // re-entrancy guard: one save at a time
         private Point _dragStartPoint;
 
         private const float NumberBandHeightPercent = 0.16f;
@@ -476,6 +477,7 @@ namespace MivoBex.Forms
 
         private async void SaveAndContinue()
         {
+            if (_saving) return;
             string barcode = _barcodeTextBox.Text.Trim();
 
             if (string.IsNullOrEmpty(barcode)
@@ -493,6 +495,7 @@ namespace MivoBex.Forms
 
             try
             {
+                _saving = true;
                 bool updateSuccess = await DataManager.UpdateBarcodeCorrectionAsync(_currentRecord.Id, barcode);
 
                 if (updateSuccess)
@@ -535,6 +538,10 @@ namespace MivoBex.Forms
             {
                 _logger.Error("Error saving correction", ex);
                 MessageBox.Show("خطا در ذخیره‌سازی: " + ex.Message, "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _saving = false;
             }
         }
 

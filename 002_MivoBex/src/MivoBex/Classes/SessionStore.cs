@@ -1,9 +1,11 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace MivoBex.Classes
 {
     /// <summary>
-    /// ورود ذخیره‌شده برای ورود خودکار. رمز خام نگه داشته می‌شود چون LoginUserAsync خودش آن را هش می‌کند.
+    /// ورود ذخیره‌شده برای ورود خودکار. رمز خام (که LoginUserAsync خودش هش می‌کند) با DPAPI برای کاربر جاری رمز می‌شود.
     /// </summary>
     public static class SessionStore
     {
@@ -12,7 +14,7 @@ namespace MivoBex.Classes
         public static void Save(string username, string password)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllLines(FilePath, new[] { username, password });
+            File.WriteAllLines(FilePath, new[] { username, Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)) });
         }
 
         public static bool TryGet(out string username, out string password)
@@ -22,7 +24,7 @@ namespace MivoBex.Classes
             string[] lines = File.ReadAllLines(FilePath);
             if (lines.Length < 2 || string.IsNullOrEmpty(lines[0])) return false;
             username = lines[0];
-            password = lines[1];
+            password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(lines[1]), null, DataProtectionScope.CurrentUser));
             return true;
         }
 

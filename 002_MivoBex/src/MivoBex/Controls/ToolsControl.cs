@@ -214,6 +214,7 @@ namespace MivoBex.Controls
                     dgvFolders.Rows[rowIdx].DefaultCellStyle.ForeColor = Color.FromArgb(192, 57, 43);
             }
 
+            dgvFolders.ClearSelection();   // جدول ردیف اول را خودش انتخاب کرده؛ انتخاب دوباره رویداد را برمی‌انگیزد
             _loadingFolders = false;
             if (dgvFolders.Rows.Count > 0)
                 dgvFolders.Rows[0].Selected = true;
@@ -333,8 +334,9 @@ namespace MivoBex.Controls
                 old?.Dispose();
 
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var decoded = Image.FromStream(fs))
                 {
-                    picPreview.Image = new Bitmap(Image.FromStream(fs));
+                    picPreview.Image = new Bitmap(decoded);
                 }
 
                 var info = new FileInfo(path);

@@ -25,6 +25,7 @@ namespace MivoBex.Forms
         private string? _currentImagePath;
         private byte[]? _currentImageData;
         private string? _currentImageExt;
+        private int _currentImageDav;
 
         public ImageShowDialog()
         {
@@ -88,6 +89,7 @@ namespace MivoBex.Forms
                     // خواندن داده و فعال کردن دکمه ارسال
                     _currentImageData = File.ReadAllBytes(imagePath);
                     _currentImageExt = Path.GetExtension(imagePath).TrimStart('.');
+                    _currentImageDav = dav;
                     btnSendToServer.Enabled = true;
                     btnSendToServer.Text = "📤 ارسال به سرور";
                     btnSendToServer.Font = new Font("Tahoma", 9F, FontStyle.Bold);
@@ -147,6 +149,7 @@ namespace MivoBex.Forms
                 AlertDialog.Show("عکسی برای ارسال وجود ندارد");
                 return;
             }
+            dav = _currentImageDav;   // عکس متعلق به داوطلبی است که جستجو شده
 
             var confirmResult = System.Windows.Forms.MessageBox.Show(
                 $"آیا از ارسال عکس داوطلب شماره {dav} به سرور اطمینان دارید؟",
