@@ -69,6 +69,18 @@ namespace OMRConsoleReader.Tests
         }
 
         [Fact]
+        public void SmartDetectorPairsTheMarksOfOneRowWhenOneIsMissing()
+        {
+            using (Mat sheet = SheetDrawer.Draw(Candidate, _answers, missingLeftMark: 30))
+            {
+                var detector = new SmartTimeMarkDetector(sheet, EmbeddedTemplate.Load());
+                Assert.True(detector.GetTargetReferenceLines(sheet, out var lefts, out var rights));
+                Assert.Equal(49, lefts.Count);
+                Assert.All(lefts.Zip(rights, (l, r) => Math.Abs(l.Y - r.Y)), dy => Assert.True(dy < 5));
+            }
+        }
+
+        [Fact]
         public void PreviewReturnsOverlayAndAnswers()
         {
             OmrPreviewResult preview = OmrSheetReader.ProcessForPreview(Sheet("preview.jpg", Candidate));

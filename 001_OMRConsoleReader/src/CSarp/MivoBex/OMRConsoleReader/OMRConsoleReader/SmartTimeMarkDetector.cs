@@ -83,8 +83,8 @@ namespace OMRConsoleReader
             
             _logger.Debug($"Search margins: marginX={marginX}, marginY={marginY}");
 
-            var foundLeftDots = new List<Point>();
-            var foundRightDots = new List<Point>();
+            var foundLeftDots = new List<Point?>();
+            var foundRightDots = new List<Point?>();
 
             // Find left reference markers
             for (int i = 0; i < approxLeftYs.Count; i++)
@@ -106,6 +106,7 @@ namespace OMRConsoleReader
                 }
                 else
                 {
+                    foundLeftDots.Add(null);
                     _logger.Warning($"Left row {i+1}: NOT found near Y={approxY}");
                 }
             }
@@ -130,14 +131,16 @@ namespace OMRConsoleReader
                 }
                 else
                 {
+                    foundRightDots.Add(null);
                     _logger.Warning($"Right row {i+1}: NOT found near Y={approxY}");
                 }
             }
 
-            // Keep only as many markers as both sides have
+            // Keep only the rows whose marker both sides have
             int totalPairs = Math.Min(foundLeftDots.Count, foundRightDots.Count);
-            targetLefts = foundLeftDots.Take(totalPairs).ToList();
-            targetRights = foundRightDots.Take(totalPairs).ToList();
+            var pairedRows = Enumerable.Range(0, totalPairs).Where(r => foundLeftDots[r].HasValue && foundRightDots[r].HasValue).ToList();
+            targetLefts = pairedRows.Select(r => foundLeftDots[r].Value).ToList();
+            targetRights = pairedRows.Select(r => foundRightDots[r].Value).ToList();
 
             // Align each column to its median X
             if (targetLefts.Count > 0)
