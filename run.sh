@@ -10,5 +10,5 @@ export DESKTOP_SESSION=KDE   # Mono then skips GTK2, which clashes with the GTK3
 mono stubs/ExamServer/bin/Debug/net48/ExamServer.exe http://127.0.0.1:5080/ stubs/ExamServer/data.json setup &
 server=$!
 trap 'kill $server' EXIT
-cd 002_MivoBex/bin/Debug/net48   # the program keeps its DB, SCAN and Azmon folders beside MivoBex.exe
+cd MivoBex/bin/Debug/net48   # the program keeps its DB, SCAN and Azmon folders beside MivoBex.exe
 if [ -n "${DISPLAY:-}" ]; then mono MivoBex.exe; else xvfb-run -a -s "-screen 0 1366x768x24" mono MivoBex.exe; fi
