@@ -101,7 +101,7 @@ namespace MivoBex.Controls
             if (btnScannerRefresh != null)
             {
                 btnScannerRefresh.Text = "";
-                btnScannerRefresh.Image = UiGlyphs.Get("\uE72C", 13, Color.FromArgb(41, 128, 185));
+                btnScannerRefresh.Image = UiGlyphs.Get(UiGlyphs.Refresh, 13, Color.FromArgb(41, 128, 185));
                 btnScannerRefresh.ImageAlign = ContentAlignment.MiddleCenter;
             }
 
@@ -158,7 +158,7 @@ namespace MivoBex.Controls
                 comboBoxAzmon.ValueMember = "AzmonId";
                 if (UserPrivileges.IsPrivileged(_user))
                 {
-                    int freeIdx = _azmonList.FindIndex(a => a.AzmonId == -999);
+                    int freeIdx = _azmonList.FindIndex(a => a.AzmonId == UserPrivileges.FreeExamId);
                     if (freeIdx >= 0) comboBoxAzmon.SelectedIndex = freeIdx;
                 }
                 if (comboBoxAzmon.SelectedItem is MivoBex.Classes.AzmonItem sel) _currentAzmonId = sel.AzmonId;
@@ -174,7 +174,7 @@ namespace MivoBex.Controls
                 comboBoxAzmon.DisplayMember = "AzmonName";
                 comboBoxAzmon.ValueMember = "AzmonId";
                 comboBoxAzmon.SelectedIndex = 0;
-                _currentAzmonId = -999;
+                _currentAzmonId = UserPrivileges.FreeExamId;
             }
             else
             {
@@ -433,7 +433,7 @@ namespace MivoBex.Controls
         {
             if (btnStartScan != null)
             {
-                btnStartScan.Image = UiGlyphs.Get(scanning ? "\uE71A" : "\uE768", 22, Color.White);
+                btnStartScan.Image = UiGlyphs.Get(scanning ? UiGlyphs.Stop : UiGlyphs.Play, 22, Color.White);
                 btnStartScan.ImageAlign = ContentAlignment.MiddleRight;
                 btnStartScan.TextAlign = ContentAlignment.MiddleLeft;
                 btnStartScan.TextImageRelation = TextImageRelation.ImageBeforeText;
@@ -444,7 +444,7 @@ namespace MivoBex.Controls
             }
             if (btnStopScan != null)
             {
-                btnStopScan.Image = UiGlyphs.Get("\uE71A", 20, Color.White);
+                btnStopScan.Image = UiGlyphs.Get(UiGlyphs.Stop, 20, Color.White);
                 btnStopScan.ImageAlign = ContentAlignment.MiddleRight;
                 btnStopScan.TextAlign = ContentAlignment.MiddleLeft;
                 btnStopScan.TextImageRelation = TextImageRelation.ImageBeforeText;

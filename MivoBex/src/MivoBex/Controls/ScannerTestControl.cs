@@ -73,7 +73,7 @@ namespace MivoBex.Controls
             if (btnScannerRefresh != null)
             {
                 btnScannerRefresh.Text = "";
-                btnScannerRefresh.Image = UiGlyphs.Get("\uE72C", 13, Color.FromArgb(41, 128, 185));
+                btnScannerRefresh.Image = UiGlyphs.Get(UiGlyphs.Refresh, 13, Color.FromArgb(41, 128, 185));
                 btnScannerRefresh.ImageAlign = ContentAlignment.MiddleCenter;
             }
         }

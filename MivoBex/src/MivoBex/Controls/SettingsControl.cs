@@ -28,8 +28,8 @@ namespace MivoBex.Controls
             InitializeComponent();
             if (System.ComponentModel.LicenseManager.UsageMode == System.ComponentModel.LicenseUsageMode.Designtime)
                 return;
-            picUpdate.Image = UiGlyphs.Get("\uE896", 22, ThemeManager.PrimaryColor);
-            btnCheckUpdate.Image = UiGlyphs.Get("\uE777", 16, Color.White);
+            picUpdate.Image = UiGlyphs.Get(UiGlyphs.Download, 22, ThemeManager.PrimaryColor);
+            btnCheckUpdate.Image = UiGlyphs.Get(UiGlyphs.Update, 16, Color.White);
             btnCheckUpdate.ImageAlign = ContentAlignment.MiddleRight;
             btnCheckUpdate.TextAlign = ContentAlignment.MiddleLeft;
             btnCheckUpdate.TextImageRelation = TextImageRelation.ImageBeforeText;

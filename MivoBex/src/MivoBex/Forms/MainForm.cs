@@ -149,7 +149,7 @@ namespace MivoBex.Forms
                     {
                         _logger?.Info("کاربر ویژه بدون آزمون سرور — قرائت آزاد فعال شد");
                         _azmonList = new List<AzmonItem> { UserPrivileges.CreateFreeExam() };
-                        _currentAzmonId = -999;
+                        _currentAzmonId = UserPrivileges.FreeExamId;
                     }
                     else
                     {
@@ -172,7 +172,7 @@ namespace MivoBex.Forms
                         IsActive = Convert.ToBoolean(a[3])
                     }).ToList();
 
-                    if (UserPrivileges.IsPrivileged(_user) && !_azmonList.Any(a => a.AzmonId == -999))
+                    if (UserPrivileges.IsPrivileged(_user) && !_azmonList.Any(a => a.AzmonId == UserPrivileges.FreeExamId))
                         _azmonList.Insert(0, UserPrivileges.CreateFreeExam());
                 }
 
@@ -264,15 +264,15 @@ namespace MivoBex.Forms
 
         private void StyleSidebar()
         {
-            UiGlyphs.StyleNavButton(btnScannerTest, "\uE8FE", "تست اسکنر", Color.FromArgb(41, 128, 185));
-            UiGlyphs.StyleNavButton(btnScan, "\uE8A5", "قرائت پاسخنامه", Color.FromArgb(39, 174, 96));
-            UiGlyphs.StyleNavButton(btnVerify, "\uEC61", "کنترل قرائت", Color.FromArgb(22, 160, 133));
-            UiGlyphs.StyleNavButton(btnCorrection, "\uE77B", "داوطلب‌دهی خالی", Color.FromArgb(230, 126, 34));
-            UiGlyphs.StyleNavButton(btnUnread, "\uE7BA", "پاسخنامه نخوانده", Color.FromArgb(192, 57, 43));
-            UiGlyphs.StyleNavButton(btnTools, "\uE90F", "ابزارهای مدیریت", Color.FromArgb(142, 68, 173));
-            UiGlyphs.StyleNavButton(btnSettings, "\uE713", "تنظیمات", Color.FromArgb(127, 140, 141));
-            UiGlyphs.StyleNavButton(btnReports, "\uE9D2", "گزارش‌گیری", Color.FromArgb(241, 196, 15));
-            UiGlyphs.StyleNavButton(btnExit, "\uE7E8", "خروج از برنامه", ThemeManager.DangerColor);
+            UiGlyphs.StyleNavButton(btnScannerTest, UiGlyphs.Scan, "تست اسکنر", Color.FromArgb(41, 128, 185));
+            UiGlyphs.StyleNavButton(btnScan, UiGlyphs.Document, "قرائت پاسخنامه", Color.FromArgb(39, 174, 96));
+            UiGlyphs.StyleNavButton(btnVerify, UiGlyphs.Completed, "کنترل قرائت", Color.FromArgb(22, 160, 133));
+            UiGlyphs.StyleNavButton(btnCorrection, UiGlyphs.Contact, "داوطلب‌دهی خالی", Color.FromArgb(230, 126, 34));
+            UiGlyphs.StyleNavButton(btnUnread, UiGlyphs.Unread, "پاسخنامه نخوانده", Color.FromArgb(192, 57, 43));
+            UiGlyphs.StyleNavButton(btnTools, UiGlyphs.Repair, "ابزارهای مدیریت", Color.FromArgb(142, 68, 173));
+            UiGlyphs.StyleNavButton(btnSettings, UiGlyphs.Settings, "تنظیمات", Color.FromArgb(127, 140, 141));
+            UiGlyphs.StyleNavButton(btnReports, UiGlyphs.Chart, "گزارش‌گیری", Color.FromArgb(241, 196, 15));
+            UiGlyphs.StyleNavButton(btnExit, UiGlyphs.Leave, "خروج از برنامه", ThemeManager.DangerColor);
         }
 
         private void HighlightButton(Button activeBtn)
