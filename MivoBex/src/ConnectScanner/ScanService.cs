@@ -98,8 +98,7 @@ namespace ConnectScanner
                 {
                     Log?.Invoke("⚠️ TWAIN session not initialized, creating new session...");
                     TwainBootstrap.Ensure();
-                    TWIdentity appId0 = TwainBootstrap.CreateAppId();
-                    session = new TwainSession(appId0);
+                    session = new TwainSession(TwainBootstrap.CreateAppId());
                     WireSessionEvents();
                 }
 

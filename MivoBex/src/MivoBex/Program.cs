@@ -78,14 +78,13 @@ namespace MivoBex
                     return null;
                 }
 
-                var list = results as System.Collections.IList;
-                if (list == null || list.Count < 6)
+                if (results.Count < 6)
                 {
                     SessionStore.Clear();
                     return null;
                 }
 
-                return ToUser(list);
+                return ToUser(results);
             }
             catch
             {

@@ -1232,8 +1232,7 @@ namespace MivoBex.Classes
         {
             try
             {
-                var task = GetFixAsync(azmonId, hozeId, userId).ConfigureAwait(false);
-                return task.GetAwaiter().GetResult();
+                return GetFixAsync(azmonId, hozeId, userId).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -2965,8 +2964,7 @@ namespace MivoBex.Classes
                             cmd.Parameters.AddWithValue("@userId", userId);
                             cmd.Parameters.AddWithValue("@azmonId", azmonId);
                             cmd.Parameters.AddWithValue("@dav", dav);
-                            int rows = cmd.ExecuteNonQuery();
-                            return rows > 0;
+                            return cmd.ExecuteNonQuery() > 0;
                         }
                     }
                 }
@@ -3207,8 +3205,7 @@ namespace MivoBex.Classes
         {
             try
             {
-                var task = GetMissingDavsAsync(azmonId, hozeId);
-                var result = task.GetAwaiter().GetResult();
+                var result = GetMissingDavsAsync(azmonId, hozeId).GetAwaiter().GetResult();
                 if (result != null && result.Ok)
                     return result.Davs ?? new List<int>();
             }

@@ -1496,8 +1496,7 @@ namespace MivoBex.Controls
             {
                 EnsureBarcodeSettingsLabel();
                 if (_lblBarcodeSettings == null) return;
-                string info = ZbarBarcodeDecoder.DescribeLastSuccess();
-                _lblBarcodeSettings.Text = "تنظیمات بارکد: " + info;
+                _lblBarcodeSettings.Text = "تنظیمات بارکد: " + ZbarBarcodeDecoder.DescribeLastSuccess();
             }
             catch { }
         }

@@ -633,14 +633,13 @@ namespace MivoBex.Controls
             try
             {
                 // start in background thread so UI remains responsive
-                var startTask = Task.Run(() =>
+                await Task.Run(() =>
                 {
                     started = _twainScanService.StartScan(
                         testConfig.ScannerName,
                         testConfig,
                         0);
                 });
-                await startTask;
 
                 if (started)
                 {

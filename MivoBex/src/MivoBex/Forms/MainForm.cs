@@ -485,7 +485,7 @@ namespace MivoBex.Forms
             // 
             // picLogo
             // 
-            picLogo.Image = (Image)Properties.Resources.Icon;
+            picLogo.Image = Properties.Resources.Icon;
             picLogo.Location = new Point(46, 4);
             picLogo.Margin = new Padding(2);
             picLogo.Name = "picLogo";

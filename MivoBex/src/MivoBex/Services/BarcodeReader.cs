@@ -127,14 +127,14 @@ namespace MivoBex.Services
                     if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
                     {
                         _logger.Error("فایل تصویر وجود ندارد: " + imagePath);
-                        return (string)null;
+                        return null;
                     }
                     return OmrSheetReader.ProcessAnswersOnly(imagePath);
                 }
                 catch (Exception ex)
                 {
                     _logger.Error("خطا در قرائت گزینه\u200cها بدون بارکد: " + ex.Message, ex);
-                    return (string)null;
+                    return null;
                 }
             });
         }

@@ -370,7 +370,6 @@ namespace MivoBex.Services
                             _unreadCount++;
                          
                             string notReadPath = MovePic(azmonId, filePath, "NotRead") ?? filePath;
-                            string newFileName = filename;
                             string notReadReason = string.IsNullOrWhiteSpace(detectionResult.Message)
                                 ? "خروجی OMR خالی بود (بارکد/گزینه قرائت نشد)"
                                 : detectionResult.Message!;
@@ -380,7 +379,7 @@ namespace MivoBex.Services
                                 picId = DataManager.GetNextPicId();
                             }
                             catch { }
-                            ProgressLog?.Invoke("⚠️ خوانده نشد: " + notReadReason + " | " + newFileName);
+                            ProgressLog?.Invoke("⚠️ خوانده نشد: " + notReadReason + " | " + filename);
                             _logger.Warning($"خوانده نشد (ادامه صف): {filename} → {notReadPath} | {notReadReason}");
                             SessionScanStats.AddUnread(notReadReason);
                             continue;

@@ -78,8 +78,7 @@ namespace MivoBex.Services
             thread.Name = "TwainDriverUi";
             thread.Start();
 
-            bool signaled = done.Wait(12000);
-            if (!signaled)
+            if (!done.Wait(12000))
             {
                 try { thread.Interrupt(); } catch { }
                 return new LaunchResult
