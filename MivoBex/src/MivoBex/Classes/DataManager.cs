@@ -176,22 +176,22 @@ namespace MivoBex.Classes
                     Directory.CreateDirectory(dbDir);
                     string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                     string corruptBackup = Path.Combine(dbDir, "localDB_corrupt_" + stamp + ".db");
-                    string recoveredDab = Path.Combine(dbDir, "localDB_recovered_" + stamp + ".db");
+                    string recoveredDbPath = Path.Combine(dbDir, "localDB_recovered_" + stamp + ".db");
 
                     if (File.Exists(_dbPath))
                     {
                         try { File.Copy(_dbPath, corruptBackup, overwrite: true); _logger.Warning("بکاپ دیتابیس خراب: " + corruptBackup + " | reason=" + reason); }
                         catch (Exception er) { _logger.Warning("کپی بکاپ ناموفق: " + er.Message); }
 
-                        bool recovered = TryDumpRecover(_dbPath, recoveredDab);
+                        bool recovered = TryDumpRecover(_dbPath, recoveredDbPath);
                         try { SQLiteConnection.ClearAllPools(); } catch { }
                         try { File.Delete(_dbPath); } catch { }
                         try { File.Delete(_dbPath + "-wal"); } catch { }
                         try { File.Delete(_dbPath + "-shm"); } catch { }
 
-                        if (recovered && File.Exists(recoveredDab))
+                        if (recovered && File.Exists(recoveredDbPath))
                         {
-                            File.Move(recoveredDab, _dbPath);
+                            File.Move(recoveredDbPath, _dbPath);
                             _logger.Info("دیتابیس از dump بازیابی شد: " + _dbPath);
                         }
                         else
@@ -869,13 +869,13 @@ namespace MivoBex.Classes
         public static string ToPersianDigits(string value)
         {
             if (string.IsNullOrEmpty(value)) return value;
-            var sb = value.ToCharArray();
-            for (int i = 0; i < sb.Length; i++)
+            var chars = value.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
             {
-                if (sb[i] >= '0' && sb[i] <= '9')
-                    sb[i] = (char)('۰' + (sb[i] - '0'));
+                if (chars[i] >= '0' && chars[i] <= '9')
+                    chars[i] = (char)('۰' + (chars[i] - '0'));
             }
-            return new string(sb);
+            return new string(chars);
         }        public static HozeRangeInfo GetHozeRangeInfo(int azmonId, int hozeId)
         {
             var info = new HozeRangeInfo();

@@ -184,7 +184,7 @@ namespace MivoBex.Controls
             }
             UpdateExamActionButtons();
             UpdateScannerDependentButtons();
-            UpdateStatsRtb("0", "0", "0", "0", "0", "0", "0", "");
+            UpdateStatsLabels("0", "0", "0", "0", "0", "0", "0", "");
             if (cmbFixView.SelectedIndex < 0 && cmbFixView.Items.Count > 0) cmbFixView.SelectedIndex = 0;
             ApplyDavCheckFlag();
             UpdateHozeRangeLabel();
@@ -646,7 +646,7 @@ namespace MivoBex.Controls
 
             SessionScanStats.Reset();
             UploadStatusHub.Reset();
-            UpdateStatsRtb("0", "0", "0", "0", "0", "0", "0", "");
+            UpdateStatsLabels("0", "0", "0", "0", "0", "0", "0", "");
             EnsureBarcodeSettingsLabel();
             RefreshBarcodeSettingsLabel();
             EnsureUploadLivePanel();
@@ -1151,15 +1151,15 @@ namespace MivoBex.Controls
                 string hoze = report.ContainsKey("count_hoze") ? (report["count_hoze"]?.ToString() ?? "0") : "0";
                 if (report.ContainsKey("count_sended_to_server"))
                 {
-                    int se;
-                    if (int.TryParse(report["count_sended_to_server"]?.ToString(), out se))
-                        SessionScanStats.SyncSentAtLeast(se);
+                    int sentCount;
+                    if (int.TryParse(report["count_sended_to_server"]?.ToString(), out sentCount))
+                        SessionScanStats.SyncSentAtLeast(sentCount);
                 }
                 if (report.ContainsKey("count_corect_scan"))
                 {
-                    int ok;
-                    if (int.TryParse(report["count_corect_scan"]?.ToString(), out ok))
-                        SessionScanStats.SyncSuccessAtLeast(ok);
+                    int successCount;
+                    if (int.TryParse(report["count_corect_scan"]?.ToString(), out successCount))
+                        SessionScanStats.SyncSuccessAtLeast(successCount);
                 }
 
                 string lastDav = !string.IsNullOrEmpty(SessionScanStats.LastDav)
@@ -1167,7 +1167,7 @@ namespace MivoBex.Controls
                     : (report.ContainsKey("dav") ? (report["dav"]?.ToString() ?? "") : "");
                 string lastPic = report.ContainsKey("last_pic") ? report["last_pic"]?.ToString() : null;
 
-                UpdateStatsRtb(hoze,
+                UpdateStatsLabels(hoze,
                     SessionScanStats.Success.ToString(),
                     SessionScanStats.Sent.ToString(),
                     SessionScanStats.White.ToString(),
@@ -1192,16 +1192,16 @@ namespace MivoBex.Controls
             catch (Exception uiEx) { _logger.Error("خطا در بروزرسانی UI گزارش", uiEx); }
         }
 
-        private void UpdateStatsRtb(string hoze, string correct, string sent, string white, string upside, string fix, string invalid, string lastDav)
+        private void UpdateStatsLabels(string hoze, string correct, string sent, string white, string upside, string unread, string invalid, string lastDav)
         {
-            if (InvokeRequired) { BeginInvoke(new Action(() => UpdateStatsRtb(hoze, correct, sent, white, upside, fix, invalid, lastDav))); return; }
+            if (InvokeRequired) { BeginInvoke(new Action(() => UpdateStatsLabels(hoze, correct, sent, white, upside, unread, invalid, lastDav))); return; }
 
             if (lblStatHozeValue != null) lblStatHozeValue.Text = FormatStat(hoze);
             if (lblStatCorrectValue != null) lblStatCorrectValue.Text = FormatStat(correct);
             if (lblStatSentValue != null) lblStatSentValue.Text = FormatStat(sent);
             if (lblStatWhiteValue != null) lblStatWhiteValue.Text = FormatStat(white);
             if (lblStatUpsideValue != null) lblStatUpsideValue.Text = FormatStat(upside);
-            if (lblStatFixValue != null) lblStatFixValue.Text = FormatStat(fix);
+            if (lblStatUnreadValue != null) lblStatUnreadValue.Text = FormatStat(unread);
             if (lblStatInvalidValue != null) lblStatInvalidValue.Text = FormatStat(invalid);
             if (lblStatLastDav != null)
                 lblStatLastDav.Text = string.IsNullOrEmpty(lastDav) ? "◉ داوطلب اخیر: —" : ("◉ داوطلب اخیر: " + lastDav);
@@ -1239,7 +1239,7 @@ namespace MivoBex.Controls
         {
             SyncStatsFromDatabase();
             string last = SessionScanStats.LastDav;
-            UpdateStatsRtb(
+            UpdateStatsLabels(
                 lblStatHozeValue != null ? lblStatHozeValue.Text : "0",
                 SessionScanStats.Success.ToString(),
                 SessionScanStats.Sent.ToString(),
@@ -1380,7 +1380,7 @@ namespace MivoBex.Controls
                 try
                 {
                     if (!string.IsNullOrEmpty(info?.ExistingImagePath) && File.Exists(info.ExistingImagePath))
-                        ShowDefectPreview(info.ExistingImagePath);
+                        ShowImagePreview(info.ExistingImagePath);
 
                     string message = "پاسخنامه شماره " + (info != null ? info.Dav.ToString() : "") + " قبلاً قرائت شده است.\n\n"
                         + "آیا می‌خواهید قرائت قبلی پاک شود و قرائت جدید جایگزین گردد؟\n\n"
@@ -1426,7 +1426,7 @@ namespace MivoBex.Controls
             {
                 try
                 {
-                    ShowDefectPreview(defect?.ImagePath);
+                    ShowImagePreview(defect?.ImagePath);
                     RefreshSessionStatsUi();
                     string issue = defect?.IssueType ?? "Defect";
                     string reason = defect?.Reason ?? "";
@@ -1463,7 +1463,7 @@ namespace MivoBex.Controls
             if (!IsHandleCreated || IsDisposed) return;
             BeginInvoke(new Action(() =>
             {
-                ShowDefectPreview(imagePath);
+                ShowImagePreview(imagePath);
                 grpPreview.Text = "🖼 آخرین قرائت موفق";
                 RefreshSessionStatsUi();
                 RefreshBarcodeSettingsLabel();
@@ -1543,7 +1543,7 @@ namespace MivoBex.Controls
             return tcs.Task;
         }
 
-        private void ShowDefectPreview(string imagePath)
+        private void ShowImagePreview(string imagePath)
         {
             if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath)) return;
             try
@@ -1734,8 +1734,8 @@ namespace MivoBex.Controls
             this.lblStatWhiteValue = new Label();
             this.lblStatUpsideTitle = new Label();
             this.lblStatUpsideValue = new Label();
-            this.lblStatFixTitle = new Label();
-            this.lblStatFixValue = new Label();
+            this.lblStatUnreadTitle = new Label();
+            this.lblStatUnreadValue = new Label();
             this.lblStatInvalidTitle = new Label();
             this.lblStatInvalidValue = new Label();
             this.lblStatLastDav = new Label();
@@ -2009,8 +2009,8 @@ namespace MivoBex.Controls
             this.tlpStats.Controls.Add(this.lblStatWhiteValue, 1, 3);
             this.tlpStats.Controls.Add(this.lblStatUpsideTitle, 0, 4);
             this.tlpStats.Controls.Add(this.lblStatUpsideValue, 1, 4);
-            this.tlpStats.Controls.Add(this.lblStatFixTitle, 0, 5);
-            this.tlpStats.Controls.Add(this.lblStatFixValue, 1, 5);
+            this.tlpStats.Controls.Add(this.lblStatUnreadTitle, 0, 5);
+            this.tlpStats.Controls.Add(this.lblStatUnreadValue, 1, 5);
             this.tlpStats.Controls.Add(this.lblStatInvalidTitle, 0, 6);
             this.tlpStats.Controls.Add(this.lblStatInvalidValue, 1, 6);
             this.tlpStats.Controls.Add(this.lblStatLastDav, 0, 7);
@@ -2163,31 +2163,31 @@ namespace MivoBex.Controls
             this.lblStatUpsideValue.TextAlign = ContentAlignment.MiddleLeft;
 
             // ردیف ۶ — نخوانده
-            this.lblStatFixTitle.BackColor = Color.FromArgb(38, 44, 56);
-            this.lblStatFixTitle.Dock = DockStyle.Fill;
-            this.lblStatFixTitle.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
-            this.lblStatFixTitle.ForeColor = Color.FromArgb(200, 206, 218);
-            this.lblStatFixTitle.Location = new Point(176, 124);
-            this.lblStatFixTitle.Margin = new Padding(0, 1, 0, 1);
-            this.lblStatFixTitle.Name = "lblStatFixTitle";
-            this.lblStatFixTitle.Padding = new Padding(7, 0, 7, 0);
-            this.lblStatFixTitle.Size = new Size(135, 22);
-            this.lblStatFixTitle.TabIndex = 10;
-            this.lblStatFixTitle.Text = "⚠ نخوانده";
-            this.lblStatFixTitle.TextAlign = ContentAlignment.MiddleLeft;
+            this.lblStatUnreadTitle.BackColor = Color.FromArgb(38, 44, 56);
+            this.lblStatUnreadTitle.Dock = DockStyle.Fill;
+            this.lblStatUnreadTitle.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
+            this.lblStatUnreadTitle.ForeColor = Color.FromArgb(200, 206, 218);
+            this.lblStatUnreadTitle.Location = new Point(176, 124);
+            this.lblStatUnreadTitle.Margin = new Padding(0, 1, 0, 1);
+            this.lblStatUnreadTitle.Name = "lblStatUnreadTitle";
+            this.lblStatUnreadTitle.Padding = new Padding(7, 0, 7, 0);
+            this.lblStatUnreadTitle.Size = new Size(135, 22);
+            this.lblStatUnreadTitle.TabIndex = 10;
+            this.lblStatUnreadTitle.Text = "⚠ نخوانده";
+            this.lblStatUnreadTitle.TextAlign = ContentAlignment.MiddleLeft;
 
-            this.lblStatFixValue.BackColor = Color.FromArgb(38, 44, 56);
-            this.lblStatFixValue.Dock = DockStyle.Fill;
-            this.lblStatFixValue.Font = new Font("Segoe UI", 11.5F, FontStyle.Bold);
-            this.lblStatFixValue.ForeColor = Color.Tomato;
-            this.lblStatFixValue.Location = new Point(5, 124);
-            this.lblStatFixValue.Margin = new Padding(0, 1, 0, 1);
-            this.lblStatFixValue.Name = "lblStatFixValue";
-            this.lblStatFixValue.Padding = new Padding(7, 0, 7, 0);
-            this.lblStatFixValue.Size = new Size(171, 22);
-            this.lblStatFixValue.TabIndex = 11;
-            this.lblStatFixValue.Text = "0";
-            this.lblStatFixValue.TextAlign = ContentAlignment.MiddleLeft;
+            this.lblStatUnreadValue.BackColor = Color.FromArgb(38, 44, 56);
+            this.lblStatUnreadValue.Dock = DockStyle.Fill;
+            this.lblStatUnreadValue.Font = new Font("Segoe UI", 11.5F, FontStyle.Bold);
+            this.lblStatUnreadValue.ForeColor = Color.Tomato;
+            this.lblStatUnreadValue.Location = new Point(5, 124);
+            this.lblStatUnreadValue.Margin = new Padding(0, 1, 0, 1);
+            this.lblStatUnreadValue.Name = "lblStatUnreadValue";
+            this.lblStatUnreadValue.Padding = new Padding(7, 0, 7, 0);
+            this.lblStatUnreadValue.Size = new Size(171, 22);
+            this.lblStatUnreadValue.TabIndex = 11;
+            this.lblStatUnreadValue.Text = "0";
+            this.lblStatUnreadValue.TextAlign = ContentAlignment.MiddleLeft;
 
             // ردیف ۷ — نامعتبر
             this.lblStatInvalidTitle.BackColor = Color.FromArgb(46, 53, 67);
@@ -2470,8 +2470,8 @@ namespace MivoBex.Controls
         private Label lblStatWhiteValue;
         private Label lblStatUpsideTitle;
         private Label lblStatUpsideValue;
-        private Label lblStatFixTitle;
-        private Label lblStatFixValue;
+        private Label lblStatUnreadTitle;
+        private Label lblStatUnreadValue;
         private Label lblStatInvalidTitle;
         private Label lblStatInvalidValue;
         private Label lblStatLastDav;

@@ -690,24 +690,24 @@ namespace MivoBex.Controls
         private void RefreshPreviewFromRaw()
         {
             if (_rawImage == null) return;
-            Bitmap enhanced = null;
+            Bitmap previewImage = null;
             try
             {
-                enhanced = ImageHelper.CopyIndependent(_rawImage);
+                previewImage = ImageHelper.CopyIndependent(_rawImage);
             }
             catch (Exception ex)
             {
                 AddLog("خطا در نمایش تصویر: " + ex.Message);
-                enhanced = null;
+                previewImage = null;
             }
-            if (enhanced == null) return;
+            if (previewImage == null) return;
 
             var prev = picTestResult.Image;
-            picTestResult.Image = enhanced;
-            if (prev != null && prev != enhanced && prev != _rawImage)
+            picTestResult.Image = previewImage;
+            if (prev != null && prev != previewImage && prev != _rawImage)
                 prev.Dispose();
 
-            UpdateImageInfo(enhanced, _lastImagePath);
+            UpdateImageInfo(previewImage, _lastImagePath);
         }
 
         private async Task WaitForImageAndDisplayAsync()

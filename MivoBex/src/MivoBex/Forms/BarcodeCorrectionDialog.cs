@@ -294,7 +294,7 @@ namespace MivoBex.Forms
 
             _keepTopBand = false;
 
-            Point viewportCenter = _imageViewport != null
+            Point scrollPosition = _imageViewport != null
                 ? _imageViewport.AutoScrollPosition
                 : Point.Empty;
 
@@ -304,7 +304,7 @@ namespace MivoBex.Forms
             ApplyZoomSize();
 
             if (_imageViewport != null)
-                _imageViewport.AutoScrollPosition = new Point(-viewportCenter.X, -viewportCenter.Y);
+                _imageViewport.AutoScrollPosition = new Point(-scrollPosition.X, -scrollPosition.Y);
         }
 
         private void FitImageToView()
@@ -893,7 +893,7 @@ namespace MivoBex.Forms
                 BorderStyle = BorderStyle.FixedSingle
             };
 
-            var headerPanel = new Label
+            var headerLabel = new Label
             {
                 Text = "بالای پاسخنامه (شماره داوطلب)",
                 Font = new Font("Segoe UI", 9f, FontStyle.Bold),
@@ -943,7 +943,7 @@ namespace MivoBex.Forms
             _imageViewport.Controls.Add(_pictureBox);
 
             _imagePanel.Controls.Add(_imageViewport);
-            _imagePanel.Controls.Add(headerPanel);
+            _imagePanel.Controls.Add(headerLabel);
             _imagePanel.Controls.Add(_imageInfoLabel);
         }
 

@@ -246,12 +246,12 @@ namespace MivoBex.Forms
             pas = pas.Replace('0', ' ');
             pas = pas.PadRight(350, ' ');
 
-            string sb = "\n" + new string('=', 77) + "\n";
-            string sbs = "\n" + new string('-', 77) + "\n";
+            string headerRule = "\n" + new string('=', 77) + "\n";
+            string groupRule = "\n" + new string('-', 77) + "\n";
 
             string result = " Q   A      " + "|" + "Q  A     " + "|" + "Q   A     " + "|" +
                            "Q   A     " + "|" + "Q   A     " + "|" + "Q   A     " + "|" +
-                           "Q   A    " + "|" + sb;
+                           "Q   A    " + "|" + headerRule;
 
             for (int i = 1; i <= 50; i++)
             {
@@ -262,7 +262,7 @@ namespace MivoBex.Forms
                     char answer = idx - 1 < pas.Length ? pas[idx - 1] : ' ';
                     result += $"{question}  {answer}     ";
                 }
-                result += (i % 10 == 0) ? sbs : "\n";
+                result += (i % 10 == 0) ? groupRule : "\n";
             }
 
             return result;

@@ -72,7 +72,7 @@ namespace MivoBex.Forms
             manualPanel.Controls.Add(lblInstruction, 0, 0);
             manualPanel.SetColumnSpan(lblInstruction, 3);
 
-            var lblLabel = new System.Windows.Forms.Label
+            var lblDavNumber = new System.Windows.Forms.Label
             {
                 Text = "شماره داوطلب:",
                 Font = new System.Drawing.Font("Tahoma", 9f, System.Drawing.FontStyle.Bold),
@@ -80,7 +80,7 @@ namespace MivoBex.Forms
                 Dock = System.Windows.Forms.DockStyle.Fill,
                 Width = 90
             };
-            manualPanel.Controls.Add(lblLabel, 0, 1);
+            manualPanel.Controls.Add(lblDavNumber, 0, 1);
 
             txtManualBarcode = new System.Windows.Forms.TextBox
             {

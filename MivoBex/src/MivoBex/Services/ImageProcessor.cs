@@ -143,7 +143,7 @@ namespace MivoBex.Services
             }
 
             int picId = DataManager.GetNextPicId();
-            var processedIds = new HashSet<string>();
+            var processedPaths = new HashSet<string>();
             var rotationDetector = new ImageRotationDetector();
 
             while (!cancellationToken.IsCancellationRequested)
@@ -177,7 +177,7 @@ namespace MivoBex.Services
                     if (ext != ".jpg" && ext != ".jpeg" && ext != ".png" && ext != ".bmp" && ext != ".tif" && ext != ".tiff")
                         continue;
 
-                    if (processedIds.Contains(filePath))
+                    if (processedPaths.Contains(filePath))
                         continue;
 
                     string filename = Path.GetFileName(filePath);
@@ -186,7 +186,7 @@ namespace MivoBex.Services
                         ProgressLog?.Invoke("⏳ فایل هنوز کامل ذخیره نشده: " + filename);
                         continue;
                     }
-                    processedIds.Add(filePath);
+                    processedPaths.Add(filePath);
 
                     try
                     {
@@ -322,12 +322,12 @@ namespace MivoBex.Services
                         if (detectionResult.IsBarcodeUnreadable)
                         {
                             string badRaw = detectionResult.BarcodeResult ?? "";
-                            string badClass = badRaw.Length > 1 ? badRaw.Substring(1) : badRaw;
+                            string badPayload = badRaw.Length > 1 ? badRaw.Substring(1) : badRaw;
                             string badPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(badPath))
                             {
                                 DataManager.SaveResultInLocal(
-                                    azmonId, 0, badClass, vazp, picId, hozeId, badPath,
+                                    azmonId, 0, badPayload, vazp, picId, hozeId, badPath,
                                     userId, 10, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
@@ -343,15 +343,15 @@ namespace MivoBex.Services
                         if (detectionResult.IsTimeMarkFailed)
                         {
                             string timeMarkRaw = detectionResult.BarcodeResult ?? "";
-                            string timeMarkClass = timeMarkRaw.Length > 1 ? timeMarkRaw.Substring(1) : timeMarkRaw;
+                            string timeMarkPayload = timeMarkRaw.Length > 1 ? timeMarkRaw.Substring(1) : timeMarkRaw;
                             int timeMarkDav = 0;
-                            OmPayloadParser.TryExtractDav(timeMarkClass, out timeMarkDav);
+                            OmPayloadParser.TryExtractDav(timeMarkPayload, out timeMarkDav);
 
                             string timeMarkPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(timeMarkPath))
                             {
                                 DataManager.SaveResultInLocal(
-                                    azmonId, timeMarkDav, timeMarkClass, vazp, picId, hozeId, timeMarkPath,
+                                    azmonId, timeMarkDav, timeMarkPayload, vazp, picId, hozeId, timeMarkPath,
                                     userId, 12, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
@@ -484,14 +484,14 @@ namespace MivoBex.Services
                         else if (resultCode == "1" && dav <= 0)
                         {
                             // خوانده شد ولی داوطلب از بارکد استخراج نشد → نخوانده‌ها (بارکد نادرست/مخدوش)
-                            string badPas = "بارکد/شماره داوطلب از خروجی OMR استخراج نشد";
+                            string barcodeMissingReason = "بارکد/شماره داوطلب از خروجی OMR استخراج نشد";
                             if (!string.IsNullOrWhiteSpace(detectionResult.RawBarcode))
-                                badPas += " (raw=" + detectionResult.RawBarcode + ")";
+                                barcodeMissingReason += " (raw=" + detectionResult.RawBarcode + ")";
                             DataManager.SaveResultInLocal(azmonId, 0, barcodeRaw, vazp, picId, hozeId, picPath, userId, 10, ResolveBatchId());
                             try { PathManager.EnsureDirectory(PathManager.GetProblemDir(azmonId, "NotRead")); } catch { }
-                            ProgressLog?.Invoke("⚠️ " + badPas + " → نخوانده/بارکد مخدوش | " + filename);
-                            _logger.Warning(badPas + " | " + filename);
-                            SessionScanStats.AddUnread(badPas);
+                            ProgressLog?.Invoke("⚠️ " + barcodeMissingReason + " → نخوانده/بارکد مخدوش | " + filename);
+                            _logger.Warning(barcodeMissingReason + " | " + filename);
+                            SessionScanStats.AddUnread(barcodeMissingReason);
                             picId = DataManager.GetNextPicId();
                         }
                         else
@@ -765,17 +765,17 @@ namespace MivoBex.Services
                 int picIdNum = int.Parse(picId) + 1;
                 string ext = Path.GetExtension(source);
                 int thousand = (picIdNum - 1) / 1000;
-                string folder1 = thousand.ToString("D4");
-                string picDir = Path.Combine(Directory.GetCurrentDirectory(), "Azmon", azmonId.ToString(), folder1);
+                string folderName = thousand.ToString("D4");
+                string picDir = Path.Combine(Directory.GetCurrentDirectory(), "Azmon", azmonId.ToString(), folderName);
                 if (!Directory.Exists(picDir)) Directory.CreateDirectory(picDir);
 
-                int name = ((picIdNum - 1) % 1000) + 1;
-                string outPath = Path.Combine(picDir, $"{name:D4}{ext}");
+                int fileNumber = ((picIdNum - 1) % 1000) + 1;
+                string outPath = Path.Combine(picDir, $"{fileNumber:D4}{ext}");
                 int count = 1;
                 string cand = outPath;
                 while (File.Exists(outPath))
                 {
-                    outPath = cand.Replace($"{name:D4}", $"{name:D4}_{count}");
+                    outPath = cand.Replace($"{fileNumber:D4}", $"{fileNumber:D4}_{count}");
                     count++;
                 }
 

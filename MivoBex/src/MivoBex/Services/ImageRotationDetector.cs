@@ -188,10 +188,10 @@ namespace MivoBex.Services
                             }
                         }
 
-                        double whiteRatio = (double)whitePixels / totalSamples * 100;
-                        _logger.Debug($"درصد پیکسل‌های سفید تصویر: {whiteRatio:F2}%");
+                        double whitePercent = (double)whitePixels / totalSamples * 100;
+                        _logger.Debug($"درصد پیکسل‌های سفید تصویر: {whitePercent:F2}%");
 
-                        return whiteRatio > 95;
+                        return whitePercent > 95;
                     }
                 }
                 catch (Exception ex)
