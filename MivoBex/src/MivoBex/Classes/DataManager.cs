@@ -413,7 +413,7 @@ namespace MivoBex.Classes
                         }
                     }
 
-                        // --- batch tracking (نسخه بچ) ---
+                        // --- batch tracking ---
                         if (!ColumnExists(conn, "result", "batch_id"))
                         {
                             using (var cmd = new SQLiteCommand(conn))
@@ -1086,7 +1086,7 @@ namespace MivoBex.Classes
                                              int picId, int hozeId, string picAdr, 
                                              int userId, int status, long batchId = 0)
         {
-            // inserted id اضافه شد تا صف آپلود نام فایل نهایی را بداند
+            // شناسه ردیف درج‌شده تا صف آپلود نام فایل نهایی را بداند
             int resultId = 0;
             bool ok = SqliteGate.Write<bool>(() =>
             {
@@ -1987,7 +1987,7 @@ namespace MivoBex.Classes
                     long picId = record.ContainsKey("pic_id") ? Convert.ToInt64(record["pic_id"]) : 0;
                     long azmon = record.ContainsKey("azmon_id") ? Convert.ToInt64(record["azmon_id"]) : 0;
 
-                    // BatchResultItem اضافه شد تا barcode و رد شدن تشخیص داده شود
+                    // BatchResultItem همین رکورد، تا barcode و رد شدن تشخیص داده شود
                     BatchResultItem? result = null;
                     if (results != null && results.Count > 0)
                     {

@@ -92,7 +92,7 @@ namespace MivoBex.Controls
             catch { }
         }
 
-        /// <summary>دکمه دکتر نرم‌افزار — بدون دستکاری فایل .Designer پروژه.</summary>
+        /// <summary>دکمه دکتر نرم‌افزار را در گروه اسکنرها می‌سازد، اگر هنوز نباشد.</summary>
         private void EnsureDoctorButton()
         {
             if (grpScanners == null) return;
