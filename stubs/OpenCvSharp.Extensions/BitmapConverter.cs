@@ -1,5 +1,5 @@
 // Stand-in for OpenCvSharp4.Extensions (BitmapConverter), which the package registry does not serve.
-// Written from the callers in 001 (OmrSheetReader, TimeMarkPatcher): Mat <-> System.Drawing.Bitmap
+// Written from the callers in OMRConsoleReader (OmrSheetReader, TimeMarkPatcher): Mat <-> System.Drawing.Bitmap
 // for 8-bit gray, BGR and BGRA images, copying row by row through LockBits.
 using System;
 using System.Drawing;
