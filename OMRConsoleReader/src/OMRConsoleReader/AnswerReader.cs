@@ -53,7 +53,7 @@ namespace OMRConsoleReader
 
             int totalCols = ratios.Count;
             int rowCount = _targetLefts.Count;
-            int numRowsPerBlock = totalCols / 4;
+            int blockCount = totalCols / 4;
 
             string[][] rawAnswers = new string[rowCount][];
             int emptyCount = 0;
@@ -64,7 +64,7 @@ namespace OMRConsoleReader
             // Initialize raw answers array
             for (int r = 0; r < rowCount; r++)
             {
-                rawAnswers[r] = new string[numRowsPerBlock];
+                rawAnswers[r] = new string[blockCount];
             }
 
             // Process each row and block
@@ -77,10 +77,10 @@ namespace OMRConsoleReader
                 // Get the row center Y
                 int rowStartX = _targetLefts[r].X;
                 int rowEndX = _targetRights[r].X;
-                int rowTopY = _targetLefts[r].Y;
-                int rowBottomY = _targetRights[r].Y;
+                int leftY = _targetLefts[r].Y;
+                int rightY = _targetRights[r].Y;
                 int rowWidth = rowEndX - rowStartX;
-                int cy_exact = (rowTopY + rowBottomY) / 2;
+                int cy_exact = (leftY + rightY) / 2;
 
                 // Get the X center of each studied bubble in this row.
                 List<int> cxs = new List<int>();
@@ -95,7 +95,7 @@ namespace OMRConsoleReader
 
                 rowBubbleMetrics[r] = new BubbleFillMetrics[totalCols];
 
-                for (int b = 0; b < numRowsPerBlock; b++)
+                for (int b = 0; b < blockCount; b++)
                 {
                     int startCol = b * 4;
 
@@ -179,7 +179,7 @@ namespace OMRConsoleReader
                 List<int> centerXs = rowCenterXs[r];
                 int cy = rowCenterYs[r];
 
-                for (int b = 0; b < numRowsPerBlock; b++)
+                for (int b = 0; b < blockCount; b++)
                 {
                     int startCol = b * 4;
 
@@ -337,7 +337,7 @@ namespace OMRConsoleReader
 
             // Concatenate in column-major order (block by block)
             string resultString = "";
-            for (int b = 0; b < numRowsPerBlock; b++)
+            for (int b = 0; b < blockCount; b++)
             {
                 for (int r = 0; r < rowCount; r++)
                 {

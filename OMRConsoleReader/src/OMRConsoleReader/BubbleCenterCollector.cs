@@ -20,10 +20,10 @@ namespace OMRConsoleReader
             {
                 int startX = targetLefts[row].X;
                 int endX = targetRights[row].X;
-                int topY = targetLefts[row].Y;
-                int bottomY = targetRights[row].Y;
+                int leftY = targetLefts[row].Y;
+                int rightY = targetRights[row].Y;
                 int lineWidth = endX - startX;
-                int cy = (topY + bottomY) / 2;
+                int cy = (leftY + rightY) / 2;
 
                 // Calculate the X center of each bubble from its ratio.
                 foreach (double ratio in ratios)

@@ -47,8 +47,8 @@ namespace OMRConsoleReader
             _logger.Info($"Right region: {rightStartPercent:F1}% - {rightEndPercent:F1}%");
             
             // Stage 1: Find raw rectangles in search regions
-            _rectDetector.FindRectanglesInRegion(leftStartPercent, leftEndPercent, out List<Point> rawLefts, out List<double> leftWidths, threshold);
-            _rectDetector.FindRectanglesInRegion(rightStartPercent, rightEndPercent, out List<Point> rawRights, out List<double> rightWidths, threshold);
+            _rectDetector.FindRectanglesInRegion(leftStartPercent, leftEndPercent, out List<Point> rawLefts, out List<double> leftAreas, threshold);
+            _rectDetector.FindRectanglesInRegion(rightStartPercent, rightEndPercent, out List<Point> rawRights, out List<double> rightAreas, threshold);
             
             _logger.Debug($"Raw rectangles: Left={rawLefts.Count}, Right={rawRights.Count}");
             
@@ -63,14 +63,14 @@ namespace OMRConsoleReader
             _logger.Debug($"After outlier removal: Left={filteredLefts.Count}, Right={filteredRights.Count}");
             
             // Stage 4: Pair left and right marks
-            var (pairedLefts, pairedRights, spacings) = _pairingEngine.PairLeftRightByClosestY(
+            var (pairedLefts, pairedRights, yDiffs) = _pairingEngine.PairLeftRightByClosestY(
                 filteredLefts, filteredRights, 50);
             
             _logger.Debug($"After pairing: {pairedLefts.Count} pairs");
             
             // Stage 5: Remove spacing outliers
             var (finalLefts, finalRights) = _pairingEngine.RemoveOutlierPairsBySpacing(
-                pairedLefts, pairedRights, spacings);
+                pairedLefts, pairedRights, yDiffs);
             
             _logger.Debug($"After spacing filter: {finalLefts.Count} pairs");
             

@@ -348,10 +348,10 @@ namespace OMRConsoleReader
 
                 // Brightness correction
                 logger.Step(4, "Brightness correction");
-                using (var region = new Mat())
+                using (var gray = new Mat())
                 {
-                    Cv2.CvtColor(resized, region, ColorConversionCodes.BGR2GRAY);
-                    var estimator = new BrightnessEstimator(region);
+                    Cv2.CvtColor(resized, gray, ColorConversionCodes.BGR2GRAY);
+                    var estimator = new BrightnessEstimator(gray);
                     int bg = estimator.EstimateBackgroundBrightness();
                     if (bg < 200)
                     {
@@ -443,10 +443,10 @@ namespace OMRConsoleReader
                 resized = bgr;
             }
 
-            using (var region = new Mat())
+            using (var gray = new Mat())
             {
-                Cv2.CvtColor(resized, region, ColorConversionCodes.BGR2GRAY);
-                var estimator = new BrightnessEstimator(region);
+                Cv2.CvtColor(resized, gray, ColorConversionCodes.BGR2GRAY);
+                var estimator = new BrightnessEstimator(gray);
                 int bg = estimator.EstimateBackgroundBrightness();
                 if (bg < 200)
                 {
@@ -546,10 +546,10 @@ namespace OMRConsoleReader
                 resized = bgr;
             }
 
-            using (var region = new Mat())
+            using (var gray = new Mat())
             {
-                Cv2.CvtColor(resized, region, ColorConversionCodes.BGR2GRAY);
-                var estimator = new BrightnessEstimator(region);
+                Cv2.CvtColor(resized, gray, ColorConversionCodes.BGR2GRAY);
+                var estimator = new BrightnessEstimator(gray);
                 int bg = estimator.EstimateBackgroundBrightness();
                 if (bg < 200)
                 {

@@ -115,9 +115,9 @@ namespace OMRConsoleReader
             foreach (var contour in candidateContours)
             {
                 bool areaOk = contour.Area >= minArea && contour.Area <= maxArea;
-                bool aspectWide = contour.AspectRatio >= 0.2 && contour.AspectRatio <= 5.0;
+                bool aspectOk = contour.AspectRatio >= 0.2 && contour.AspectRatio <= 5.0;
 
-                if (areaOk && aspectWide)
+                if (areaOk && aspectOk)
                 {
                     centers.Add(contour.Center);
                     areas.Add(contour.Area);
@@ -125,7 +125,7 @@ namespace OMRConsoleReader
                 }
                 else
                 {
-                    _logger.Debug($"REJECTED: area={contour.Area:F1} (areaOk={areaOk}, aspectOk={aspectWide})");
+                    _logger.Debug($"REJECTED: area={contour.Area:F1} (areaOk={areaOk}, aspectOk={aspectOk})");
                 }
             }
 

@@ -115,7 +115,7 @@ public static class ScanQualityInspector
         detail = null;
         using var gray = new Mat();
         using var dark = new Mat();
-        using var closed = new Mat();
+        using var eroded = new Mat();
         Cv2.CvtColor(bgr, gray, ColorConversionCodes.BGR2GRAY);
         Cv2.Threshold(gray, dark, 55, 255, ThresholdTypes.BinaryInv);
         int kernel = Math.Max(7, Math.Min(gray.Cols, gray.Rows) / 90);
@@ -126,17 +126,17 @@ public static class ScanQualityInspector
 
         using (var structure = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(kernel, kernel)))
         {
-            Cv2.Erode(dark, closed, structure);
+            Cv2.Erode(dark, eroded, structure);
         }
 
         int cols = gray.Cols;
         int rows = gray.Rows;
         int cw = Math.Max(28, cols / 8);
         int ch = Math.Max(28, rows / 8);
-        double tl = DarkFrac(closed, 0, 0, cw, ch);
-        double tr = DarkFrac(closed, cols - cw, 0, cols, ch);
-        double bl = DarkFrac(closed, 0, rows - ch, cw, rows);
-        double br = DarkFrac(closed, cols - cw, rows - ch, cols, rows);
+        double tl = DarkFrac(eroded, 0, 0, cw, ch);
+        double tr = DarkFrac(eroded, cols - cw, 0, cols, ch);
+        double bl = DarkFrac(eroded, 0, rows - ch, cw, rows);
+        double br = DarkFrac(eroded, cols - cw, rows - ch, cols, rows);
         detail = $"corners tl={tl:0.00} tr={tr:0.00} bl={bl:0.00} br={br:0.00}";
 
         double leftMin = Math.Min(tr, bl);
@@ -150,7 +150,7 @@ public static class ScanQualityInspector
             return false;
         }
 
-        degrees = EstimateCornerSkewDegrees(closed, tilt);
+        degrees = EstimateCornerSkewDegrees(eroded, tilt);
         if (degrees < 4)
         {
             return false;
@@ -388,8 +388,8 @@ public static class ScanQualityInspector
             deviation[x] = background - profile[x];
         }
 
-        int gapAllow = Math.Max(5, w / 180);
-        int minWidth = Math.Max(18, w / 22);
+        int minStreakWidth = Math.Max(5, w / 180);
+        int maxStreakWidth = Math.Max(18, w / 22);
         var clusters = new List<StreakCluster>();
         int xi = gridLeft;
         while (xi < gridRight)
@@ -439,7 +439,7 @@ public static class ScanQualityInspector
         double bestScore = 0;
         foreach (var c in clusters)
         {
-            if (c.Width < gapAllow || c.Width > minWidth)
+            if (c.Width < minStreakWidth || c.Width > maxStreakWidth)
             {
                 continue;
             }
@@ -452,11 +452,11 @@ public static class ScanQualityInspector
             double top = BandDarkness(gray, c.Start, c.Start + c.Width, (int)(h * 0.07), (int)(h * 0.28), w);
             double mid = BandDarkness(gray, c.Start, c.Start + c.Width, (int)(h * 0.38), (int)(h * 0.62), w);
             double bot = BandDarkness(gray, c.Start, c.Start + c.Width, (int)(h * 0.72), (int)(h * 0.93), w);
-            double yTrim = YContinuity(gray, c.Start, c.Start + c.Width, contentTop, contentBottom, w);
+            double continuity = YContinuity(gray, c.Start, c.Start + c.Width, contentTop, contentBottom, w);
             c.Top = top;
             c.Mid = mid;
             c.Bot = bot;
-            if (top < 12 || mid < 14 || bot < 12 || yTrim < 0.7)
+            if (top < 12 || mid < 14 || bot < 12 || continuity < 0.7)
             {
                 continue;
             }
@@ -482,7 +482,7 @@ public static class ScanQualityInspector
 
             result.StreakPeak = first.Peak;
             result.StreakWidthPx = first.Width;
-            result.Detail = "رد شد: نوار تیره تمام‌قد با پهنای کافی نیست. width=" + first.Width + " minW=" + gapAllow;
+            result.Detail = "رد شد: نوار تیره تمام‌قد با پهنای کافی نیست. width=" + first.Width + " minW=" + minStreakWidth;
             return;
         }
 
@@ -513,16 +513,16 @@ public static class ScanQualityInspector
         for (int y = y0; y < y1; y += rowStep)
         {
             checkedRows++;
-            double darkest = 0;
+            double bandSum = 0;
             int n = 0;
             for (int x = x0; x < x1; x++)
             {
-                darkest += gray.At<byte>(y, x);
+                bandSum += gray.At<byte>(y, x);
                 n++;
             }
 
             double bg = (gray.At<byte>(y, bgL) + gray.At<byte>(y, bgR)) / 2.0;
-            if (n > 0 && bg - darkest / n >= 12)
+            if (n > 0 && bg - bandSum / n >= 12)
             {
                 dark++;
             }

@@ -34,8 +34,8 @@ namespace OMRConsoleReader
             int H = cv_img.Height;
             
             // Approximate X position of the left and right reference columns
-            int left_x_start = (int)(W * _template.left_rect_x_percent / 100.0);
-            int right_x_start = (int)(W * _template.right_rect_x_percent / 100.0);
+            int approxLeftX = (int)(W * _template.left_rect_x_percent / 100.0);
+            int approxRightX = (int)(W * _template.right_rect_x_percent / 100.0);
             
             var approxLeftYs = new List<int>();
             var approxRightYs = new List<int>();
@@ -69,7 +69,7 @@ namespace OMRConsoleReader
                 return false;
             }
 
-            _logger.Info($"Using template guidance: LeftX={left_x_start}, RightX={right_x_start}, {approxLeftYs.Count} rows");
+            _logger.Info($"Using template guidance: LeftX={approxLeftX}, RightX={approxRightX}, {approxLeftYs.Count} rows");
 
             int cell_w = _template.cell_w;
             int cell_h = _template.cell_h;
@@ -94,8 +94,8 @@ namespace OMRConsoleReader
                 int yMax = Math.Min(H, approxY + marginY);
                 
                 // X range around the approximate left X position
-                int xMin = Math.Max(0, left_x_start - marginX);
-                int xMax = Math.Min(W, left_x_start + marginX);
+                int xMin = Math.Max(0, approxLeftX - marginX);
+                int xMax = Math.Min(W, approxLeftX + marginX);
                 
                 var found = FindRectangleInRegion(cv_img, xMin, xMax, yMin, yMax, threshold);
                 
@@ -119,8 +119,8 @@ namespace OMRConsoleReader
                 int yMax = Math.Min(H, approxY + marginY);
                 
                 // X range around the approximate right X position
-                int xMin = Math.Max(0, right_x_start - marginX);
-                int xMax = Math.Min(W, right_x_start + marginX);
+                int xMin = Math.Max(0, approxRightX - marginX);
+                int xMax = Math.Min(W, approxRightX + marginX);
                 
                 var found = FindRectangleInRegion(cv_img, xMin, xMax, yMin, yMax, threshold);
                 
@@ -159,7 +159,7 @@ namespace OMRConsoleReader
 
             _logger.Info($"Final result: Left={targetLefts.Count}, Right={targetRights.Count}");
 
-            SaveDebugImage(cv_img, targetLefts, targetRights, left_x_start, right_x_start, marginX, marginY);
+            SaveDebugImage(cv_img, targetLefts, targetRights, approxLeftX, approxRightX, marginX, marginY);
 
             // A small difference from the template's row count is tolerated
             if (targetLefts.Count != _template.num_rows)

@@ -57,8 +57,8 @@ namespace OMRConsoleReader
             }
 
             // 3. دایره پر شده واقعي: مابين تعداد کل دایره های تیره، تیره ترین ها را میگیریم (تمیز ترین های گروه تیره)
-            int darkPixelsCount = Math.Max(3, (int)(darkMarks.Count * 0.3)); // تیره ترین 30 درصد
-            double darkMean = darkMarks.Take(darkPixelsCount).Average();
+            int darkestCount = Math.Max(3, (int)(darkMarks.Count * 0.3)); // تیره ترین 30 درصد
+            double darkMean = darkMarks.Take(darkestCount).Average();
 
             // 4. مرز پاکسازی: وسط روشنایی کاغذ و میانگین 30% تیره ترین ها
             // این مرز همیشه پایین تر از کاغذ و بالاتر از دایره های پر شده است.

@@ -29,11 +29,11 @@ namespace OMRConsoleReader
         {
             // Step 1: Find rectangles in left column (raw centers)
             _rectDetector.FindRectanglesInRegion(leftStartPercent, leftEndPercent,
-                out List<Point> rawLeftCenters, out List<double> leftWidths, threshold);
+                out List<Point> rawLeftCenters, out List<double> leftAreas, threshold);
             
             // Step 2: Find rectangles in right column (raw centers)
             _rectDetector.FindRectanglesInRegion(rightStartPercent, rightEndPercent,
-                out List<Point> rawRightCenters, out List<double> rightWidths, threshold);
+                out List<Point> rawRightCenters, out List<double> rightAreas, threshold);
 
             _logger.Debug($"Raw rectangles: Left={rawLeftCenters.Count}, Right={rawRightCenters.Count}");
 

@@ -90,19 +90,19 @@ namespace OMRConsoleReader
             {
                 if (bgr.Empty()) { res.Message = "تبدیل تصویر ناموفق بود."; return res; }
 
-                Mat ocr = bgr;
-                bool disposeOcr = false;
+                Mat canvas = bgr;
+                bool disposeCanvas = false;
                 if (bgr.Channels() == 1)
                 {
-                    ocr = new Mat();
-                    Cv2.CvtColor(bgr, ocr, ColorConversionCodes.GRAY2BGR);
-                    disposeOcr = true;
+                    canvas = new Mat();
+                    Cv2.CvtColor(bgr, canvas, ColorConversionCodes.GRAY2BGR);
+                    disposeCanvas = true;
                 }
                 else if (bgr.Channels() == 4)
                 {
-                    ocr = new Mat();
-                    Cv2.CvtColor(bgr, ocr, ColorConversionCodes.BGRA2BGR);
-                    disposeOcr = true;
+                    canvas = new Mat();
+                    Cv2.CvtColor(bgr, canvas, ColorConversionCodes.BGRA2BGR);
+                    disposeCanvas = true;
                 }
 
                 try
@@ -111,8 +111,8 @@ namespace OMRConsoleReader
                     Rect leftStrip = new Rect(0, 0, Math.Min(stripW, imgW), imgH);
                     Rect rightStrip = new Rect(Math.Max(0, imgW - stripW), 0, Math.Min(stripW, imgW), imgH);
 
-                    List<Rect> foundL = FindMarkRects(ocr, leftStrip);
-                    List<Rect> foundR = FindMarkRects(ocr, rightStrip);
+                    List<Rect> foundL = FindMarkRects(canvas, leftStrip);
+                    List<Rect> foundR = FindMarkRects(canvas, rightStrip);
 
                     RefineExpectedSize(foundL, foundR, ref expectedW, ref expectedH);
 
@@ -141,14 +141,14 @@ namespace OMRConsoleReader
                     foreach (var p in bad)
                     {
                         Rect clearR = ClampCvRect(new Rect(p.X - clearW / 2, p.Y - clearH / 2, clearW, clearH), imgW, imgH);
-                        Cv2.Rectangle(ocr, clearR, new Scalar(255, 255, 255), -1);
+                        Cv2.Rectangle(canvas, clearR, new Scalar(255, 255, 255), -1);
 
                         Rect markR = ClampCvRect(new Rect(p.X - expectedW / 2, p.Y - expectedH / 2, expectedW, expectedH), imgW, imgH);
-                        Cv2.Rectangle(ocr, markR, new Scalar(0, 0, 220), -1);
+                        Cv2.Rectangle(canvas, markR, new Scalar(0, 0, 220), -1);
                         res.RedRects.Add(new System.Drawing.Rectangle(markR.X, markR.Y, markR.Width, markR.Height));
                     }
 
-                    using (Bitmap composited = BitmapConverter.ToBitmap(ocr))
+                    using (Bitmap composited = BitmapConverter.ToBitmap(canvas))
                     using (Graphics g = Graphics.FromImage(bmp))
                         g.DrawImage(composited, 0, 0, imgW, imgH);
 
@@ -160,7 +160,7 @@ namespace OMRConsoleReader
                 }
                 finally
                 {
-                    if (disposeOcr) ocr.Dispose();
+                    if (disposeCanvas) canvas.Dispose();
                 }
             }
         }
@@ -174,22 +174,22 @@ namespace OMRConsoleReader
         {
             bool useRight = Math.Abs(click.X - rightCx) < Math.Abs(click.X - leftCx);
             int cx = useRight ? rightCx : leftCx;
-            List<double> els = useRight ? rightYs : leftYs;
-            if (els == null || els.Count == 0) return;
+            List<double> yPercents = useRight ? rightYs : leftYs;
+            if (yPercents == null || yPercents.Count == 0) return;
 
-            int col = Math.Max((int)Math.Round(spacingPx * 1.2), 12);
+            int clickRangePx = Math.Max((int)Math.Round(spacingPx * 1.2), 12);
             int nearestIdx = -1;
             int bestDy = int.MaxValue;
             List<int> cys = new List<int>();
-            for (int i = 0; i < els.Count; i++)
+            for (int i = 0; i < yPercents.Count; i++)
             {
-                int cy = Clamp((int)Math.Round(h * els[i] / 100.0), 0, h - 1);
+                int cy = Clamp((int)Math.Round(h * yPercents[i] / 100.0), 0, h - 1);
                 cys.Add(cy);
                 int dy = Math.Abs(cy - click.Y);
                 if (dy < bestDy) { bestDy = dy; nearestIdx = i; }
             }
             for (int i = 0; i < cys.Count; i++)
-                if (Math.Abs(cys[i] - click.Y) <= col)
+                if (Math.Abs(cys[i] - click.Y) <= clickRangePx)
                     targets.Add(new OpenCvSharp.Point(cx, cys[i]));
             if (targets.Count == 0 && nearestIdx >= 0 && bestDy <= spacingPx * 2)
                 targets.Add(new OpenCvSharp.Point(cx, cys[nearestIdx]));
@@ -272,19 +272,19 @@ namespace OMRConsoleReader
             strip = ClampCvRect(strip, bgr.Width, bgr.Height);
             if (strip.Width < 8 || strip.Height < 8) return result;
 
-            using (Mat gray = new Mat(bgr, strip))
-            using (Mat gray2 = new Mat())
+            using (Mat roi = new Mat(bgr, strip))
+            using (Mat gray = new Mat())
             {
-                if (gray.Channels() == 3)
-                    Cv2.CvtColor(gray, gray2, ColorConversionCodes.BGR2GRAY);
+                if (roi.Channels() == 3)
+                    Cv2.CvtColor(roi, gray, ColorConversionCodes.BGR2GRAY);
                 else
-                    gray.CopyTo(gray2);
+                    roi.CopyTo(gray);
 
                 foreach (int thresh in new[] { 160, 180, 200 })
                 {
                     using (Mat bin = new Mat())
                     {
-                        Cv2.Threshold(gray2, bin, thresh, 255, ThresholdTypes.BinaryInv);
+                        Cv2.Threshold(gray, bin, thresh, 255, ThresholdTypes.BinaryInv);
                         Cv2.FindContours(bin, out OpenCvSharp.Point[][] contours, out _,
                             RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
