@@ -35,7 +35,7 @@ namespace OMRConsoleReader
             {
                 for (int x = 0; x < width; x++)
                 {
-                    sampledPixels.Add((int)_grayImg.At<byte>(y, x));
+                    sampledPixels.Add(_grayImg.At<byte>(y, x));
                 }
             }
 
@@ -44,7 +44,7 @@ namespace OMRConsoleReader
             {
                 for (int x = 0; x < width; x++)
                 {
-                    sampledPixels.Add((int)_grayImg.At<byte>(y, x));
+                    sampledPixels.Add(_grayImg.At<byte>(y, x));
                 }
             }
 
@@ -53,7 +53,7 @@ namespace OMRConsoleReader
             {
                 for (int x = 0; x < cornerWidth && x < width; x++)
                 {
-                    sampledPixels.Add((int)_grayImg.At<byte>(y, x));
+                    sampledPixels.Add(_grayImg.At<byte>(y, x));
                 }
             }
 
@@ -62,7 +62,7 @@ namespace OMRConsoleReader
             {
                 for (int x = Math.Max(0, width - cornerWidth); x < width; x++)
                 {
-                    sampledPixels.Add((int)_grayImg.At<byte>(y, x));
+                    sampledPixels.Add(_grayImg.At<byte>(y, x));
                 }
             }
 

@@ -373,9 +373,7 @@ namespace OMRConsoleReader
                     resized?.Dispose();
                     if (string.IsNullOrEmpty(answersInWhite))
                         return "null$null";
-                    string inner = "0$" + answersInWhite;
-                    string encWhite = EncryptAES256(inner);
-                    return "0" + encWhite;
+                    return "0" + EncryptAES256("0$" + answersInWhite);
                 }
 
                 string barcodeDecoded = ZbarBarcodeDecoder.ReadFromRegion(resized, template);
@@ -392,9 +390,7 @@ namespace OMRConsoleReader
                 if (string.IsNullOrEmpty(answers))
                     return "null$null";
 
-                string plain = barcodeDecoded + "$" + answers;
-                string enc = EncryptAES256(plain);
-                return "1" + enc;
+                return "1" + EncryptAES256(barcodeDecoded + "$" + answers);
             }
             catch (Exception ex)
             {

@@ -503,10 +503,8 @@ public static class ScanQualityInspector
             return 0;
         }
 
-        int sideOut = Math.Max(0, x0 - 12);
-        int sideIn = Math.Min(w - 1, x1 + 11);
-        int bgL = sideOut;
-        int bgR = sideIn;
+        int bgL = Math.Max(0, x0 - 12);
+        int bgR = Math.Min(w - 1, x1 + 11);
         int rowStep = Math.Max(1, (y1 - y0) / 160);
         int dark = 0;
         int checkedRows = 0;

@@ -6,7 +6,7 @@ namespace OMRConsoleReader
     /// </summary>
     public class TemplateData
     {
-        // 🔧 Barcode fields (optional)
+        // Barcode fields (optional)
         public bool has_barcode { get; set; } = false;
         public double barcode_x_percent { get; set; }
         public double barcode_y_percent { get; set; }

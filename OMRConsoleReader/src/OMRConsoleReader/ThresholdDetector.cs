@@ -27,14 +27,14 @@ namespace OMRConsoleReader
             // 📊 محاسبه چگالی (میانگین روشنایی) دایره ها در ردیف اول
             foreach (var pt in centers)
             {
-                brightnesses.Add(GetMeanBrightness((int)pt.X, (int)pt.Y, radius));
+                brightnesses.Add(GetMeanBrightness(pt.X, pt.Y, radius));
             }
 
             if (brightnesses.Count == 0) return 150; // Default fallback
 
             brightnesses.Sort();
             
-            // 🔧 تعریف جدید بر اساس اصل "اختلاف کنتراست" (Differential Contrast)
+            // تعریف بر اساس اصل "اختلاف کنتراست" (Differential Contrast)
             // ما نمی گوییم خطوط دقیقا چند تا پیکسل تمیز هستند. ما می گویم:
             // "بیشتر دایره ها خالی هستند و کاغذ همگی پیکسل های سفيد هستند،
             // کدامیک از این دایره ها تیره تر از استاندارد کاغذ هستند؟ 
@@ -84,8 +84,7 @@ namespace OMRConsoleReader
             using (var roi = new Mat(_grayImg, new Rect(x1, y1, x2 - x1, y2 - y1)))
             {
                 if (roi.Total() == 0) return 255;
-                var m = Cv2.Mean(roi);
-                return (int)m.Val0;
+                return (int)Cv2.Mean(roi).Val0;
             }
         }
     }

@@ -101,8 +101,8 @@ namespace OMRConsoleReader
 
             _logger.Info($"After skipping first {skipCount} rows: Left={targetLefts.Count}, Right={targetRights.Count}");
 
-            // متاسفانه اگر تعداد نقاط دقیقا برابر با تعداد خطوط مرجع در تمپلیت نباشد، به جای مقاومت و خواندن گرچ و پرچ
-            // همه چیز را زیر سوال می بریم و تشخیص را باطل می کنیم (طبق دستور کاربر که نمی خواهد اسکن کاری شود)
+            // اگر تعداد نقاط دقیقا برابر با تعداد خطوط مرجع در تمپلیت نباشد، به جای مقاومت و خواندن گرچ و پرچ
+            // تشخیص را باطل می کنیم تا اسکن دستکاری نشود
             if (expectedRows > 0 && targetLefts.Count != expectedRows)
             {
                 _logger.Warning($"Row count mismatch: expected={expectedRows}, got={targetLefts.Count}. Aborting read.");
