@@ -2025,7 +2025,7 @@ namespace MivoBex.Classes
 
                             cmd.Parameters.AddWithValue("@t", DateTime.Now.ToString("o"));
                             cmd.Parameters.AddWithValue("@Id", resultId);
-                            if (await cmd.ExecuteNonQueryAsync().ConfigureAwait(false) >= 0)
+                            if (await cmd.ExecuteNonQueryAsync().ConfigureAwait(false) > 0)
                             {
                                 sent++;
                                 UploadStatusHub.MarkSent(resultId, newDav > 0 ? newDav : originalDav);

@@ -75,7 +75,7 @@ namespace MivoBex.Classes
     {
         private readonly string _name;
         private readonly string? _logFilePath;
-        private readonly object _fileLock = new object();
+        private static readonly object _fileLock = new object();   // one lock for all loggers: they share one file
 
         public Logger(string name, string? logFilePath)
         {

@@ -112,6 +112,12 @@ namespace MivoBex.Controls
         private void ScanControl_Disposed(object sender, EventArgs e)
         {
             ScannerPresence.Changed -= ScannerPresence_Changed;
+            UploadStatusHub.Changed -= UploadStatusHub_Changed;
+            _uploadUiTimer?.Dispose();
+            _twainLoopStop = true;   // the TWAIN thread then stops and cleans up its scan service
+            _processingCts?.Cancel();
+            _uploadCts?.Cancel();
+            _reportCts?.Cancel();
             if (_scanFolderWatcher != null)
             {
                 _scanFolderWatcher.EnableRaisingEvents = false;
@@ -563,7 +569,7 @@ namespace MivoBex.Controls
 
         private void BtnTwainSettings_Click(object sender, EventArgs e)
         {
-            new TwainSettingsForm().ShowDialog();
+            using (var settingsForm = new TwainSettingsForm()) settingsForm.ShowDialog();
             LoadTwainConfig();
         }
 
@@ -1337,6 +1343,7 @@ namespace MivoBex.Controls
                 else
                 {
                     var list = await DataManager.GetFixAsync(_currentAzmonId, hozeId, userId) ?? new List<int>();
+                    if (cmbFixView.SelectedIndex != view) return;   // another view was chosen meanwhile
                     _davListRows.Clear();   // after the await, so that overlapping refreshes fill the list once
                     lblFixCountHeader.Text = list.Count > 0 ? "کمبودها: " + DataManager.ToPersianDigits(list.Count) + " نفر" : "کمبودها: ۰ نفر";
                     FillGroupedDavRows(list, null);

@@ -335,7 +335,7 @@ namespace MivoBex.Controls
 
         private void BtnSettings_Click(object sender, EventArgs e)
         {
-            new TwainSettingsForm().ShowDialog();
+            using (var settingsForm = new TwainSettingsForm()) settingsForm.ShowDialog();
             LoadTwainConfig();
             AddLog("تنظیمات TWAIN بروزرسانی شد.");
         }
@@ -625,6 +625,7 @@ namespace MivoBex.Controls
                    " | " + (_activeScanner ?? ""));
             AddLog("حالت تست: ADF خاموش، فقط یک برگه");
 
+            _twainScanService?.Dispose();
             _twainScanService = new ConnectScanner.ScanService();
             _twainScanService.Log = AddLog;
             _twainScanService.RawImageCaptured = OnRawImageCaptured;
@@ -889,6 +890,7 @@ namespace MivoBex.Controls
             {
                 components.Dispose();
             }
+            if (disposing) _twainScanService?.Dispose();
             base.Dispose(disposing);
         }
 

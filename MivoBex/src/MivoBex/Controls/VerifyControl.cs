@@ -126,6 +126,7 @@ namespace MivoBex.Controls
             }
 
             var data = await DataManager.GetDavDataAsync(_azmonId, davText);
+            if (txtDav.Text.Trim() != davText) return;   // a later selection owns the view
             SetImage(null);
             if (data == null)
             {

@@ -254,6 +254,7 @@ namespace MivoBex.Forms
             {
                 if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
                 {
+                    _pictureBox.Image?.Dispose();
                     _pictureBox.Image = null;
                     _imageInfoLabel.Text = "فایل تصویر یافت نشد!";
                     return;
@@ -276,6 +277,7 @@ namespace MivoBex.Forms
             catch (Exception ex)
             {
                 _logger.Error($"Error showing image: {filePath}", ex);
+                _pictureBox.Image?.Dispose();
                 _pictureBox.Image = null;
                 _imageInfoLabel.Text = "خطا در نمایش تصویر: " + ex.Message;
             }

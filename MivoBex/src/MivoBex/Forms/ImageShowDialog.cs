@@ -80,6 +80,7 @@ namespace MivoBex.Forms
                 }
 
                 _currentImagePath = imagePath;
+                var oldImage = picImage.Image;
 
                 if (!string.IsNullOrEmpty(imagePath) && File.Exists(imagePath))
                 {
@@ -103,6 +104,7 @@ namespace MivoBex.Forms
                     _currentImageData = null;
                     btnSendToServer.Enabled = false;
                 }
+                oldImage?.Dispose();
 
                 txtPasText.Text = FormatPasText(pasText);
 

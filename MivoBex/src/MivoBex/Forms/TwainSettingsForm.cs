@@ -56,7 +56,7 @@ namespace MivoBex.Forms
 
         private void BtnSave_Click(object sender, EventArgs e)
         {
-            _config.ScannerName = cmbScanners.Text;
+            _config.ScannerName = cmbScanners.SelectedItem?.ToString() ?? _config.ScannerName;
             _config.Resolution = (int)numResolution.Value;
 
             switch (cmbColorMode.Text)

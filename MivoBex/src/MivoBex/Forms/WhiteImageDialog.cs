@@ -57,6 +57,12 @@ namespace MivoBex.Forms
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) picImage?.Image?.Dispose();
+            base.Dispose(disposing);
+        }
+
         private void BtnConfirm_Click(object sender, EventArgs e)
         {
             string barcode = txtManualBarcode.Text.Trim();

@@ -269,7 +269,7 @@ namespace MivoBex.Services
             result.RawOutput = rawOutput;
 
             // تلاش برای پارس کردن عدد
-            if (int.TryParse(rawOutput, out int barcode))
+            if (OmPayloadParser.TryExtractDav(rawOutput, out int barcode))
             {
                 result.Barcode = barcode;
             }

@@ -187,6 +187,7 @@ namespace MivoBex.Services
                         continue;
                     }
                     processedPaths.Add(filePath);
+                    string movedPath = null;
 
                     try
                     {
@@ -244,7 +245,7 @@ namespace MivoBex.Services
                                 DataManager.SaveResultInLocal(azmonId, 0, "QUALITY:" + reason, vazp, picId, hozeId, lowResPath, userId, 4, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
-                            catch { }
+                            catch (Exception exDb) { _logger.Warning("ذخیره برگه وضوح‌پایین ناموفق: " + exDb.Message); }
                             ProgressLog?.Invoke("⚠️ " + reason + " → نخوانده‌ها | " + filename);
                             SessionScanStats.AddUnread(reason);
                             await ReportDefectAndStopAsync(new ScanDefect
@@ -263,7 +264,7 @@ namespace MivoBex.Services
                         {
                             string whiteRaw = detectionResult.BarcodeResult ?? "";
                             string newIdCode = whiteRaw.Length > 1 ? whiteRaw.Substring(1) : whiteRaw;
-                            string newIdPath = MovePicRn(azmonId, picId.ToString(), filePath);
+                            string newIdPath = movedPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(newIdPath))
                             {
                                 DataManager.SaveResultInLocal(azmonId, 0, newIdCode, 3, picId, hozeId, newIdPath, userId, 1, ResolveBatchId());
@@ -288,7 +289,7 @@ namespace MivoBex.Services
                                 DataManager.SaveResultInLocal(azmonId, 0, "WHITE:" + reason, 3, picId, hozeId, whitePath, userId, 4, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
-                            catch { }
+                            catch (Exception exDb) { _logger.Warning("ذخیره برگ سفید ناموفق: " + exDb.Message); }
                             ProgressLog?.Invoke("🛑 برگ سفید — " + reason + " | " + filename);
                             SessionScanStats.AddWhite();
                             await ReportDefectAndStopAsync(new ScanDefect
@@ -323,7 +324,7 @@ namespace MivoBex.Services
                         {
                             string badRaw = detectionResult.BarcodeResult ?? "";
                             string badPayload = badRaw.Length > 1 ? badRaw.Substring(1) : badRaw;
-                            string badPath = MovePicRn(azmonId, picId.ToString(), filePath);
+                            string badPath = movedPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(badPath))
                             {
                                 DataManager.SaveResultInLocal(
@@ -347,7 +348,7 @@ namespace MivoBex.Services
                             int timeMarkDav = 0;
                             OmPayloadParser.TryExtractDav(timeMarkPayload, out timeMarkDav);
 
-                            string timeMarkPath = MovePicRn(azmonId, picId.ToString(), filePath);
+                            string timeMarkPath = movedPath = MovePicRn(azmonId, picId.ToString(), filePath);
                             if (!string.IsNullOrEmpty(timeMarkPath))
                             {
                                 DataManager.SaveResultInLocal(
@@ -378,7 +379,7 @@ namespace MivoBex.Services
                                 DataManager.SaveResultInLocal(azmonId, 0, "FAIL:" + notReadReason, vazp, picId, hozeId, notReadPath, userId, 4, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
-                            catch { }
+                            catch (Exception exDb) { _logger.Warning("ذخیره برگه نخوانده ناموفق: " + exDb.Message); }
                             ProgressLog?.Invoke("⚠️ خوانده نشد: " + notReadReason + " | " + filename);
                             _logger.Warning($"خوانده نشد (ادامه صف): {filename} → {notReadPath} | {notReadReason}");
                             SessionScanStats.AddUnread(notReadReason);
@@ -424,7 +425,7 @@ namespace MivoBex.Services
                             return;
                         }
 
-                        string picPath = MovePicRn(azmonId, picId.ToString(), filePath);
+                        string picPath = movedPath = MovePicRn(azmonId, picId.ToString(), filePath);
                         if (string.IsNullOrEmpty(picPath))
                         {
                             string failPath = MovePic(azmonId, filePath, "NotRead") ?? filePath;
@@ -434,7 +435,7 @@ namespace MivoBex.Services
                                 DataManager.SaveResultInLocal(azmonId, 0, "FAIL:" + failReason, vazp, picId, hozeId, failPath, userId, 4, ResolveBatchId());
                                 picId = DataManager.GetNextPicId();
                             }
-                            catch { }
+                            catch (Exception exDb) { _logger.Warning("ذخیره برگه انتقال‌نیافته ناموفق: " + exDb.Message); }
                             SessionScanStats.AddUnread(failReason);
                             ProgressLog?.Invoke("⚠️ " + failReason);
                             continue;
@@ -510,14 +511,14 @@ namespace MivoBex.Services
                         _logger.Error("❌ خطا در پردازش " + filename + ": " + exProc.Message, exProc);
                         _unreadCount++;
                         string exPath = filePath;
-                        try { exPath = MovePic(azmonId, filePath, "NotRead") ?? filePath; } catch { }
+                        try { exPath = movedPath ?? MovePic(azmonId, filePath, "NotRead") ?? filePath; } catch { }
                         string exReason = "خطای پردازش: " + exProc.Message;
                         try
                         {
                             DataManager.SaveResultInLocal(azmonId, 0, "ERR:" + exReason, vazp, picId, hozeId, exPath, userId, 4, ResolveBatchId());
                             picId = DataManager.GetNextPicId();
                         }
-                        catch { }
+                        catch (Exception exDb) { _logger.Warning("ذخیره برگه خطادار ناموفق: " + exDb.Message); }
                         ProgressLog?.Invoke("⚠️ " + exReason + " → نخوانده‌ها | " + filename);
                         SessionScanStats.AddUnread(exReason);
                     }
@@ -772,10 +773,9 @@ namespace MivoBex.Services
                 int fileNumber = ((picIdNum - 1) % 1000) + 1;
                 string outPath = Path.Combine(picDir, $"{fileNumber:D4}{ext}");
                 int count = 1;
-                string cand = outPath;
                 while (File.Exists(outPath))
                 {
-                    outPath = cand.Replace($"{fileNumber:D4}", $"{fileNumber:D4}_{count}");
+                    outPath = Path.Combine(picDir, $"{fileNumber:D4}_{count}{ext}");
                     count++;
                 }
 

@@ -104,7 +104,7 @@ namespace MivoBex.Services
 
                 File.Copy(source, destFile, false);
 
-                try { File.Delete(source); } catch { }
+                try { File.Delete(source); } catch { File.Delete(destFile); throw; }
 
                 return destFile;
             }
