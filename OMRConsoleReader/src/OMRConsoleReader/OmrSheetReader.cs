@@ -291,6 +291,7 @@ namespace OMRConsoleReader
 
             logger.Step(1, "Starting in-process OMR reader");
 
+            Mat resized = null;
             try
             {
                 if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
@@ -320,7 +321,7 @@ namespace OMRConsoleReader
                 }
 
                 // Resize to template dimensions
-                Mat resized = new Mat();
+                resized = new Mat();
                 Cv2.Resize(src, resized, new Size(template.image_width, template.image_height), 0, 0, InterpolationFlags.Linear);
                 src.Dispose();
 
@@ -396,6 +397,7 @@ namespace OMRConsoleReader
             {
                 logger.Error("Unhandled exception: " + ex.Message);
                 logger.Error("Stack trace: " + ex.StackTrace);
+                resized?.Dispose();
                 return "null$null";
             }
         }

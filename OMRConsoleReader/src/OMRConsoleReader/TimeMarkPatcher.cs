@@ -319,8 +319,8 @@ namespace OMRConsoleReader
         {
             int x = Clamp(r.X, 0, w - 1);
             int y = Clamp(r.Y, 0, h - 1);
-            int width = Math.Max(0, Math.Min(r.Width, w - x));
-            int height = Math.Max(0, Math.Min(r.Height, h - y));
+            int width = Math.Max(0, Math.Min(r.X + r.Width, w) - x);
+            int height = Math.Max(0, Math.Min(r.Y + r.Height, h) - y);
             return new Rect(x, y, width, height);
         }
 
